@@ -950,6 +950,7 @@ namespace CloudSql
 
 		public void Open(bool tryRepeatedly = true)
 		{
+			OpenAsync(tryRepeatedly).Wait();
 		}
 
 		public void Close()

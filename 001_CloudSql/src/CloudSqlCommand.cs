@@ -420,7 +420,7 @@ namespace CloudSql
                     postArgNames += ";"; // Forming a semi-colon seperated list
                     postDirections += ";";
                 }
-                postTypes += (int)kvp.Value.MySqliType;
+                postTypes += kvp.Value.MySqliType;
                 postArgNames += kvp.Value.Name;
                 postArgValues.Add(kvp.Value.StringValue);
                 postDirections += (int)kvp.Value.Direction;

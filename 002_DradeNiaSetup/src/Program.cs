@@ -227,7 +227,7 @@ namespace DradeNia.Setup
 
                 if (!File.Exists(Logic.SettingsConfig.APPLICATION_SETTINGS_PATH))
                 {
-                    if (global::Setup.CubeOrMicroDerm == "cube")
+                    if (Setup.CubeOrMicroDerm == "cube")
                     {
                         string previousSettings = Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + @"\\BPCube\settings.txt";
                         if (File.Exists(previousSettings))
@@ -237,7 +237,7 @@ namespace DradeNia.Setup
 
                         }
                     }
-                    else if (global::Setup.CubeOrMicroDerm == "microderm")
+                    else if (Setup.CubeOrMicroDerm == "microderm")
                     {
                         string previousSettings = Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + @"\\BPMicroDerm\settings.txt";
                         if (File.Exists(previousSettings))
@@ -285,7 +285,7 @@ namespace DradeNia.Setup
             // Do Setup stuff
             try                
             {
-                global::Setup.SetupSplash(
+                Setup.SetupSplash(
                     "Best Practice - DradeNia Integration Setup",
                     logFilePath,
                     Properties.Resources.Logo,

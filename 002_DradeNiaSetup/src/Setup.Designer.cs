@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using static DradeNia.Logic.Helpers;
-using Msgbox = MiraRen.TimedMessageBox;
 using Ofd = System.Windows.Forms.OpenFileDialog;
 using Sfd = System.Windows.Forms.SaveFileDialog;
 

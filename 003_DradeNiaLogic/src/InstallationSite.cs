@@ -7,8 +7,6 @@ using System.Security.Cryptography;
 using System.Data;
 using Microsoft.VisualBasic.Devices;			// PC Performance Information
 
-using DradeNia.Forms;
-
 using CloudSql;
 using MiraRen;
 using static MiraRen.Misc;
@@ -181,7 +179,7 @@ namespace DradeNia.Logic
 
             cmd.Parameters.Add(new CloudSqlParameter(
                 "@pDeviceHash",
-                CloudSqlDbType.DT_BINARY_32,
+                CloudSqlDbType.Binary,
                 64)
             {
                 Value = hash.ComputeHash(computerId)
@@ -213,7 +211,7 @@ namespace DradeNia.Logic
 
             cmd.Parameters.Add(new CloudSqlParameter(
                 "@pDeviceHash",
-                CloudSqlDbType.DT_BINARY_32,
+                CloudSqlDbType.Binary,
                 64)
             {
                 Value = hash.ComputeHash(computerId)
@@ -258,7 +256,7 @@ namespace DradeNia.Logic
 
             cmd.Parameters.Add(new CloudSqlParameter(
                 "@pDeviceHash",
-                CloudSqlDbType.DT_BINARY_32,
+                CloudSqlDbType.Binary,
                 64)
             {
                 Value = hash.ComputeHash(computerId)
@@ -267,7 +265,7 @@ namespace DradeNia.Logic
             // site licence = sha512 hash of hex-converted site licence string
             cmd.Parameters.Add(new CloudSqlParameter(
                 "@pSiteLicenceHash",
-                CloudSqlDbType.DT_BINARY_32,
+                CloudSqlDbType.Binary,
                 64));
 
             // A null argument falls back to the stored licence; if none is stored, this throws
@@ -297,7 +295,7 @@ namespace DradeNia.Logic
             // must match the CALL placeholders.
             cmd.Parameters.Add(new CloudSqlParameter(
                 "@pSuccess",
-                CloudSqlDbType.DT_BOOL,
+                CloudSqlDbType.Bit,
                 8)
             {
                 Direction = ParameterDirection.Output,
@@ -373,7 +371,7 @@ namespace DradeNia.Logic
 
             cmd.Parameters.Add(new CloudSqlParameter(
                 "@pDeviceHash",
-                CloudSqlDbType.DT_BINARY_32,
+                CloudSqlDbType.Binary,
                 64)
             {
                 Value = hash.ComputeHash(computerId)
@@ -382,7 +380,7 @@ namespace DradeNia.Logic
             // site licence = sha512 hash of hex-converted site licence string
             cmd.Parameters.Add(new CloudSqlParameter(
                 "@pSiteLicenceHash",
-                CloudSqlDbType.DT_BINARY_32,
+                CloudSqlDbType.Binary,
                 64));
 
             object sl;
@@ -399,7 +397,7 @@ namespace DradeNia.Logic
 
             cmd.Parameters.Add(new CloudSqlParameter(
                 "@pSuccess",
-                CloudSqlDbType.DT_BOOL,
+                CloudSqlDbType.Bit,
                 8)
             {
                 Direction = ParameterDirection.Output,
@@ -455,7 +453,7 @@ namespace DradeNia.Logic
 
             cmd.Parameters.Add(new CloudSqlParameter(
                 "@pDeviceHash",
-                CloudSqlDbType.DT_BINARY_32,
+                CloudSqlDbType.Binary,
                 64)
             {
                 Value = hash.ComputeHash(computerId)
@@ -464,7 +462,7 @@ namespace DradeNia.Logic
             // site licence = sha512 hash of hex-converted site licence string
             cmd.Parameters.Add(new CloudSqlParameter(
                 "@pSiteLicenceHash",
-                CloudSqlDbType.DT_BINARY_32,
+                CloudSqlDbType.Binary,
                 64));
 
 
@@ -501,7 +499,7 @@ namespace DradeNia.Logic
 
             cmd.Parameters.Add(new CloudSqlParameter(
                 "@pSuccess",
-                CloudSqlDbType.DT_BOOL,
+                CloudSqlDbType.Bit,
                 8)
             {
                 Direction = ParameterDirection.Output,
@@ -566,42 +564,42 @@ namespace DradeNia.Logic
 
             cmd.Parameters.Add(new CloudSqlParameter(
                 "@pDeviceHash",
-                CloudSqlDbType.DT_BINARY_32,
+                CloudSqlDbType.Binary,
                 64));
 
             cmd.Parameters.Add(new CloudSqlParameter(
                 "@pEmail",
-                CloudSqlDbType.DT_VARCHAR,
+                CloudSqlDbType.VarChar,
                 256));
 
             cmd.Parameters.Add(new CloudSqlParameter(
                 "@pPracticeName",
-                CloudSqlDbType.DT_VARCHAR,
+                CloudSqlDbType.VarChar,
                 256));
 
             cmd.Parameters.Add(new CloudSqlParameter(
                 "@pContactName",
-                CloudSqlDbType.DT_VARCHAR,
+                CloudSqlDbType.VarChar,
                 256));
 
             cmd.Parameters.Add(new CloudSqlParameter(
                 "@pPhone",
-                CloudSqlDbType.DT_VARCHAR,
+                CloudSqlDbType.VarChar,
                 256));
 
             cmd.Parameters.Add(new CloudSqlParameter(
                 "@pRegistrationDate",
-                CloudSqlDbType.DT_DATETIME,
+                CloudSqlDbType.DateTime,
                 8));
 
             cmd.Parameters.Add(new CloudSqlParameter(
                 "@pRegistrationDateOffset",
-                CloudSqlDbType.DT_SHORT,
+                CloudSqlDbType.SmallInt,
                 8));
 
             cmd.Parameters.Add(new CloudSqlParameter(
                 "@pSuccess",
-                CloudSqlDbType.DT_BOOL,
+                CloudSqlDbType.Bit,
                 8)
             {
                 Direction = ParameterDirection.Output,
@@ -667,42 +665,42 @@ namespace DradeNia.Logic
 
             cmd.Parameters.Add(new CloudSqlParameter(
                 "@pDeviceHash",
-                CloudSqlDbType.DT_BINARY_32,
+                CloudSqlDbType.Binary,
                 64));
 
             cmd.Parameters.Add(new CloudSqlParameter(
                 "@pEmail",
-                CloudSqlDbType.DT_VARCHAR,
+                CloudSqlDbType.VarChar,
                 256));
 
             cmd.Parameters.Add(new CloudSqlParameter(
                 "@pPracticeName",
-                CloudSqlDbType.DT_VARCHAR,
+                CloudSqlDbType.VarChar,
                 256));
 
             cmd.Parameters.Add(new CloudSqlParameter(
                 "@pContactName",
-                CloudSqlDbType.DT_VARCHAR,
+                CloudSqlDbType.VarChar,
                 256));
 
             cmd.Parameters.Add(new CloudSqlParameter(
                 "@pPhone",
-                CloudSqlDbType.DT_VARCHAR,
+                CloudSqlDbType.VarChar,
                 256));
 
             cmd.Parameters.Add(new CloudSqlParameter(
                 "@pRegistrationDate",
-                CloudSqlDbType.DT_DATETIME,
+                CloudSqlDbType.DateTime,
                 8));
 
             cmd.Parameters.Add(new CloudSqlParameter(
                 "@pRegistrationDateOffset",
-                CloudSqlDbType.DT_SHORT,
+                CloudSqlDbType.SmallInt,
                 8));
 
             cmd.Parameters.Add(new CloudSqlParameter(
                 "@pSuccess",
-                CloudSqlDbType.DT_BOOL,
+                CloudSqlDbType.Bit,
                 8)
             {
                 Direction = ParameterDirection.Output,
@@ -772,7 +770,7 @@ namespace DradeNia.Logic
 
             cmd.Parameters.Add(new CloudSqlParameter(
                 "@pEmailHash",
-                CloudSqlDbType.DT_BINARY_32,
+                CloudSqlDbType.Binary,
                 64)
             {
                 Value = hash.ComputeHash(encoder.GetBytes(email))
@@ -780,7 +778,7 @@ namespace DradeNia.Logic
 
             cmd.Parameters.Add(new CloudSqlParameter(
                 "@pSiteLicenceHash",
-                CloudSqlDbType.DT_BINARY_32,
+                CloudSqlDbType.Binary,
                 64)
             {
                 Value = hash.ComputeHash(hex2bin(sitelicence))
@@ -825,7 +823,7 @@ namespace DradeNia.Logic
 
             cmd.Parameters.Add(new CloudSqlParameter(
                 "@pEmailHash",
-                CloudSqlDbType.DT_BINARY_32,
+                CloudSqlDbType.Binary,
                 64)
             {
                 Value = hash.ComputeHash(encoder.GetBytes(email))
@@ -833,7 +831,7 @@ namespace DradeNia.Logic
 
             cmd.Parameters.Add(new CloudSqlParameter(
                 "@pSiteLicenceHash",
-                CloudSqlDbType.DT_BINARY_32,
+                CloudSqlDbType.Binary,
                 64)
             {
                 Value = hash.ComputeHash(hex2bin(sitelicence))

@@ -2,10 +2,6 @@ using System;
 using System.Text;
 using System.Threading.Tasks;
 
-using DradeNia.Specific;
-
-using BestPracticeInterface;
-
 using CloudSql;
 
 using System.Security.Cryptography;

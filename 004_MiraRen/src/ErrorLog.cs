@@ -1,7 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Globalization;
-using Win32;
+using static MiraRen.Win32;
 
 namespace MiraRen {
 	public static class ErrorLog {

@@ -51,7 +51,7 @@ namespace MiraRen
         /// </summary>
         private bool _ChkInclusion_CheckChanged_Allow = true;
 
-        Label imgSetup;
+        protected Label imgSetup;
         /// <summary>
         /// Content starts right of the setup image with the same gap the image has on its left, for
         /// example 20 + 200 + 20 = 220. Without an image it is 20.
@@ -73,8 +73,8 @@ namespace MiraRen
         Dictionary<CheckBox, SetupInclusion> CheckBoxInclusions;
 
         RectangleButton btnInclude;
-        RectangleButton btnNotes;
-        RectangleButton btnFinish;
+        protected Button btnNotes;
+        protected Button btnFinish;
 
         public Action<List<SetupInclusion>> OnIncludeDelegate;
 
@@ -576,7 +576,7 @@ namespace MiraRen
 
         #region Private Constructors/Methods
 
-        private SetupForm(string text, string logFile, Image setupImage, Icon formIcon)
+        protected SetupForm(string text, string logFile, Image setupImage, Icon formIcon)
         {
             Text = text;
             if (formIcon != null)
@@ -640,7 +640,7 @@ namespace MiraRen
 
             OnInclude(true);
         }
-        void BtnFinish_Click(object s, EventArgs e)
+        protected virtual void BtnFinish_Click(object s, EventArgs e)
         {
             Controls.Remove(btnFinish);
 
@@ -696,7 +696,7 @@ namespace MiraRen
         /// Sets CurrentStepIndex to stepIndex. On success the next step gets the current icon.
         /// IsSuccess records the latest result, which later chooses Finish or Exit.
         /// </summary>
-        public void UpdateStep(int stepIndex, string message, bool? wasSuccessful)
+        public void UpdateStep(int stepIndex, string message, bool? wasSuccessful = null)
         {
             if (_IsClosed)
             { throw new ObjectDisposedException("UpdateStep cannot be run when window is closed"); }

@@ -55,9 +55,9 @@ namespace DradeNia
         /// <summary>
         ///     Returns true if all settings that are necessary for Cube-BP communication has been set.
         /// </summary>
-        public static bool VerifySettings() => SettingsConfig.Settings[SettingsConfig.SettingsEnum.BestPracticeRecallFile] != null
-                                               && SettingsConfig.Settings[SettingsConfig.SettingsEnum.CubeNetwork] != null
-                                               && SettingsConfig.Settings[SettingsConfig.SettingsEnum.FileServer] != null
-                                               && SettingsConfig.Settings[SettingsConfig.SettingsEnum.PatMappingTable] != null;
+        public static bool VerifySettings() => SettingsConfig.Settings.TryGetValue(SettingsConfig.SettingsEnum.BestPracticeRecallFile, out object recallFile) && recallFile != null
+                                               && SettingsConfig.Settings.TryGetValue(SettingsConfig.SettingsEnum.CubeNetwork, out object network) && network != null
+                                               && SettingsConfig.Settings.TryGetValue(SettingsConfig.SettingsEnum.FileServer, out object fileServer) && fileServer != null
+                                               && SettingsConfig.Settings.TryGetValue(SettingsConfig.SettingsEnum.PatMappingTable, out object mappingTable) && mappingTable != null;
     }
 }

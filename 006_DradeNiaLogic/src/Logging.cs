@@ -9,7 +9,7 @@ namespace DradeNia.Logic
 	/// Buffers log lines in memory and appends them to a per-day, per-process, per-user file in
 	/// batches, so callers never block on file IO.
 	/// </summary>
-	public class Logging
+	public partial class Logging
 	{
 		private static Timer tmrTestLogs = null;
 		private static readonly object TimerLock = new object();

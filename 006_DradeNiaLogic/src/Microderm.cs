@@ -10,7 +10,7 @@ using GDTInterface;
 
 namespace DradeNia.Logic
 {
-	public static class Microderm
+	public static partial class Microderm
 	{
 		internal static bool _IsMicroDermInstalled = false;
 		internal static string _MicroDermPath;
@@ -254,11 +254,6 @@ namespace DradeNia.Logic
 				myProcess.Start();
 			}
 
-		}
-
-		public static bool VerifySettings()
-		{
-			return true;
 		}
 
 	}

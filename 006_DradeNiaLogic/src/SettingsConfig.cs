@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.IO;
 using System.Drawing;
 using System.Security.Cryptography;
@@ -32,11 +33,36 @@ namespace DradeNia.Logic
 			CubeServer,
 			CubeOrMicroDerm,
 			PreferredX,
-			PreferredY
+			PreferredY,
+			SiteLicence,
+			SiteEmail,
+			BestPracticeRecallFile,
+			PatMappingTable,
+			// Other names of the settings above; the file stores a setting under any of its names.
+			CUBE_OR_MICRODERM = CubeOrMicroDerm,
+			DataCapturingSystem = CubeOrMicroDerm,
+			SETTINGS_APP_DEVICE = CubeOrMicroDerm,
+			CubeNetwork = CubeServer,
+			FileServer = CubeUsername,
+			SETTINGS_FORM_LEFT = PreferredX,
+			SETTINGS_FORM_TOP = PreferredY,
+			SETTINGS_SITE_LICENCE = SiteLicence,
+			SETTINGS_SITE_EMAIL = SiteEmail,
+			SUPPORT_EMAIL = SiteEmail,
 		};
 		public static Dictionary<SettingsEnum, object> Settings;
 		private static readonly SettingsEnum[] EncryptedSettingsList = { SettingsEnum.CubePassword };
 		public static bool IsDiagnostic = false;
+		/// <summary>
+		/// null until the cloud has answered whether this device is registered, or the site
+		/// verified.
+		/// </summary>
+		public static bool? IsRegistered;
+		public static bool? IsVerified;
+		/// <summary>
+		/// The site's database password from the cloud; null until known.
+		/// </summary>
+		public static byte[] DatabasePassword;
 		/// <summary>
 		/// null means no check has run yet; true means the file was first read or changed; false
 		/// means it is unchanged since the last read.
@@ -271,7 +297,7 @@ namespace DradeNia.Logic
 		/// only CubePassword is kept as raw bytes. fullLoad also reads per-user position and
 		/// diagnostic flags.
 		/// </summary>
-		public static bool LoadSettings(bool fullLoad, string filePath = null)
+		public static bool LoadSettings(bool fullLoad = false, string filePath = null)
 		{
 			Settings = new Dictionary<SettingsEnum, object>();
 
@@ -577,6 +603,51 @@ namespace DradeNia.Logic
 
 				SettingsConfig.SaveAppSettings();
 			}
+		}
+
+		/// <summary>
+		/// Asks the cloud for the site's database password and records whether the site email
+		/// and licence were verified.
+		/// </summary>
+		public static async Task VerifyDetailsAsync(string email, string licence)
+		{
+			try
+			{
+				DatabasePassword = await InstallationSite.GetDradeNiaPasswordAsync(email, licence).ConfigureAwait(false);
+				IsVerified = true;
+			}
+			catch (Exception ex)
+			{
+				DatabasePassword = null;
+				IsVerified = false;
+				Logging.SendNote(true, "Site verification failed: {0}", ex.Message);
+			}
+		}
+
+		/// <summary>
+		/// Verifies the saved site email and licence; returns whether the password is known.
+		/// </summary>
+		public static bool GetPassword(object sender, EventArgs e)
+		{
+			Settings.TryGetValue(SettingsEnum.SiteEmail, out object email);
+			Settings.TryGetValue(SettingsEnum.SiteLicence, out object licence);
+			if (email == null || licence == null)
+			{
+				IsVerified = false;
+				return false;
+			}
+			Task.Run(() => VerifyDetailsAsync(email.ToString(), licence.ToString())).Wait();
+			return DatabasePassword != null;
+		}
+
+		/// <summary>
+		/// Logs in to Best Practice once the database password is known; force logs in again.
+		/// </summary>
+		public static void Login(bool force)
+		{
+			if (BestPractice.IsLoggedIn && !force) return;
+			BestPractice.IsLoggedIn = DatabasePassword != null && BestPractice.IsOpen();
+			Logging.SendNote(false, "Best Practice login: {0}", BestPractice.IsLoggedIn);
 		}
 
 		internal static string GetURL(string ID)

@@ -132,11 +132,11 @@ namespace DradeNia.Uninstall
                     {
                         if (Directory.Exists(SettingsConfig.DATA_DIRECTORY))
                         {
-                            Directory.Delete(SettingsConfig.APPLICATION_SETTINGS_PATH, true);
+                            Directory.Delete(SettingsConfig.DATA_DIRECTORY, true);
                         }
                         if (Directory.Exists(SettingsConfig.USER_DATA_DIRECTORY))
                         {
-                            Directory.Delete(SettingsConfig.USER_SETTINGS_PATH, true);
+                            Directory.Delete(SettingsConfig.USER_DATA_DIRECTORY, true);
                         }
                     }
                     catch (Exception ex)

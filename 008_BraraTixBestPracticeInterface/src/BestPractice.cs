@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using System.Windows.Automation;
 
@@ -71,6 +72,38 @@ namespace BraraTix.BestPracticeInterface
         #endregion
 
         public static Action<bool, string> AddLog { get; set; } = null;
+
+        /// <summary>
+        /// Set once DradeNia has logged in to Best Practice's database.
+        /// </summary>
+        public static bool IsLoggedIn { get; set; }
+
+        [DllImport("user32.dll")]
+        private static extern uint GetWindowThreadProcessId(IntPtr hWnd, out uint lpdwProcessId);
+
+        /// <summary>
+        /// Whether Best Practice's process owns the foreground window.
+        /// </summary>
+        public static bool IsActive()
+        {
+            using (var process = GetProcess())
+            {
+                if (process == null) return false;
+                GetWindowThreadProcessId(Win32.GetForegroundWindow(), out uint processId);
+                return processId == process.Id;
+            }
+        }
+
+        /// <summary>
+        /// Whether Best Practice shows a patient window.
+        /// </summary>
+        public static bool IsPatientOpen()
+        {
+            using (var process = GetProcess())
+            {
+                return process != null && GetPatientWindowFromProcess(process) != null;
+            }
+        }
 
         internal static void SendNote(bool alwaysWrite, string content, params object[] args)
         {
@@ -396,6 +429,16 @@ namespace BraraTix.BestPracticeInterface
         public string LastName { get; set; }
         public DateTime? BirthDate { get; set; }
         public string Gender { get; set; }
+        /// <summary>
+        /// Measurements; this version reads none from Best Practice.
+        /// </summary>
+        public decimal? Height { get; set; }
+        public decimal? Weight { get; set; }
+
+        /// <summary>
+        /// Set once the user has been told that Best Practice shows another patient than this one.
+        /// </summary>
+        public static bool _DoneWarningForMultiplePatients = false;
 
         public BestPracticePatient(int id, string firstName, string lastName, DateTime? birthDate, string gender)
         {
@@ -404,6 +447,30 @@ namespace BraraTix.BestPracticeInterface
             LastName = lastName;
             BirthDate = birthDate;
             Gender = gender;
+        }
+
+        /// <summary>
+        /// Reads this patient's details again from Best Practice, as GetOpenPatient does. With
+        /// warnOnOtherPatient, a note (once) tells when another patient is open there.
+        /// </summary>
+        public void Refresh(bool readMeasurements, bool warnOnOtherPatient)
+        {
+            var open = BestPractice.GetOpenPatient();
+            if (open == null)
+                throw new InvalidOperationException("The patient could not be read from Best Practice.");
+            if (open.ID != ID)
+            {
+                if (warnOnOtherPatient && !_DoneWarningForMultiplePatients)
+                {
+                    _DoneWarningForMultiplePatients = true;
+                    Misc.Note("Best Practice now shows another patient. Please try again.");
+                }
+                throw new InvalidOperationException("Best Practice shows another patient.");
+            }
+            FirstName = open.FirstName;
+            LastName = open.LastName;
+            BirthDate = open.BirthDate;
+            Gender = open.Gender;
         }
 
         public bool IsCurrentPatient()

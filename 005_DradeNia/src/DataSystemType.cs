@@ -1,0 +1,11 @@
+namespace DradeNia
+{
+    /// <summary>
+    /// The device that DradeNia sends the patient to.
+    /// </summary>
+    public enum DataSystemType
+    {
+        HeineCube,
+        Microderm,
+    }
+}
