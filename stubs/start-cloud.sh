@@ -8,10 +8,6 @@ cd "$(dirname "$0")"
 run="$PWD/.run"
 mkdir -p "$run"
 
-if ! command -v mariadb >/dev/null; then
-	apt-get update -qq
-	DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mariadb-server openssl ca-certificates-mono curl >/dev/null
-fi
 if ! mariadb-admin ping --silent 2>/dev/null; then
 	service mariadb start >/dev/null 2>&1 || (mysqld_safe >/dev/null 2>&1 &)
 	for i in $(seq 60); do mariadb-admin ping --silent 2>/dev/null && break; sleep 1; done

@@ -11,10 +11,6 @@ set -euo pipefail
 cd "$(dirname "$0")"
 run="$PWD/.run"
 mkdir -p "$run"
-if [ ! -f /usr/include/X11/extensions/XRes.h ]; then
-	apt-get update -qq
-	DEBIAN_FRONTEND=noninteractive apt-get install -y -qq gcc libx11-dev libxres-dev >/dev/null
-fi
 gcc -shared -fPIC -o "$run/libuser32.so" native/user32.c -lX11 -lXRes
 gcc -shared -fPIC -o "$run/libmpr.so" native/mpr.c
 mkdir -p /etc/mono/registry/LocalMachine/software/microsoft/windows/currentversion/run
@@ -22,7 +18,8 @@ mkdir -p /etc/mono/registry/LocalMachine/software/microsoft/windows/currentversi
 [ -f "$run/BestPractice/Best Practice.exe" ] || dotnet build BestPractice -v q -nologo >/dev/null
 "$run/Best Practice" "$run/BestPractice/Best Practice.exe" install "$run/BestPractice"
 if [ $# -eq 5 ]; then
-	pkill -f "Best Practice.exe" || true
+	pkill -f "Best Practice.exe" && sleep 0.5 || true
+	rm -f /tmp/CoreFxPipe_BestPracticeUIA
 	mkdir -p "$run/browser/http:/127.0.0.2/patientext"
 	ln -sf "$PWD/bin/xdg-open" "$run/browser/http:/127.0.0.2/patientext/$1"
 	nohup "$run/Best Practice" "$run/BestPractice/Best Practice.exe" "$@" > "$run/bestpractice.log" 2>&1 &
