@@ -32,10 +32,10 @@ fi
 cert-sync --quiet "$run/ca.crt" >/dev/null
 cp "$run/ca.crt" /usr/local/share/ca-certificates/dradenia-stand-in-ca.crt && update-ca-certificates >/dev/null 2>&1 || true
 
-if ! curl -s --cacert "$run/ca.crt" https://service.example/cloud3.php >/dev/null; then
+if ! curl -sk https://service.example/cloud3.php >/dev/null; then
 	dotnet build CloudGateway -o "$run/gateway" -v q -nologo >/dev/null
 	nohup dotnet "$run/gateway/CloudGateway.dll" "$run/server.pfx" > "$run/gateway.log" 2>&1 &
-	for i in $(seq 60); do curl -s --cacert "$run/ca.crt" https://service.example/cloud3.php >/dev/null && break; sleep 1; done
+	for i in $(seq 60); do curl -sk https://service.example/cloud3.php >/dev/null && break; sleep 1; done
 fi
-curl -s --cacert "$run/ca.crt" https://service.example/cloud3.php >/dev/null
+curl -sk https://service.example/cloud3.php >/dev/null
 echo "cloud stand-in: https://service.example/cloud3.php"
