@@ -59,7 +59,7 @@ namespace DradeNia.Tests
 			Assert.True((bool)showable.Invoke(null, null));
 			Assert.True(BestPractice.IsActive());
 
-			using (var other = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(StandIns.Run, "MicroDermApp", "MD4.exe")}\"") { UseShellExecute = false }))
+			using (var other = Process.Start(new ProcessStartInfo("display", "-size 300x200 xc:white") { UseShellExecute = false }))
 			{
 				Thread.Sleep(2500);
 				Assert.False((bool)showable.Invoke(null, null));
