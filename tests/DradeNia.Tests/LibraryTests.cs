@@ -121,6 +121,17 @@ namespace DradeNia.Tests
 		}
 
 		[Fact]
+		public void BitConvertersKeepTheirByteOrder()
+		{
+			Assert.Equal(new byte[] { 0x04, 0x03, 0x02, 0x01 }, LittleEndianBitConverter.GetBytes(0x01020304));
+			Assert.Equal(new byte[] { 0x01, 0x02, 0x03, 0x04 }, BigEndianBitConverter.GetBytes(0x01020304));
+			var buffer = new byte[] { 9, 0x01, 0x02 };
+			Assert.Equal((ushort)0x0201, LittleEndianBitConverter.ToUInt16(buffer, 1));
+			Assert.Equal((short)0x0102, BigEndianBitConverter.ToInt16(buffer, 1));
+			Assert.Equal(new byte[] { 9, 0x01, 0x02 }, buffer);
+		}
+
+		[Fact]
 		public void MultiPartVersionsCompareByParts()
 		{
 			Assert.True(new MultiPartVersion("1.10").CompareTo("1.9") > 0);
