@@ -219,7 +219,7 @@ namespace MiraRen {
 							stm.Write(true);
 						// Written with no length prefix; AESReader.Decode reads byte arrays until
 						// the end of the stream, so this value must be the only thing encoded.
-						stm.Write(value as Byte[], false, nullable);
+						stm.Write(value as Byte[], false, false);
 					} else if (value is Stream) {
 						if (nullable)
 							stm.Write(true);

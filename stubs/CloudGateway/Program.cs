@@ -122,7 +122,7 @@ static void WriteRecordSet(XmlWriter xml, List<(string Name, Type Type)> fields,
 	{
 		var type = fields[i].Type;
 		xml.WriteStartElement("c", "field", Ns);
-		xml.WriteAttributeString("c", "name", Ns, Escape(fields[i].Name));
+		xml.WriteAttributeString("c", "name", Ns, fields[i].Name);
 		xml.WriteAttributeString("c", "ord", Ns, i.ToString());
 		xml.WriteAttributeString("c", "type", Ns, MysqliType(type));
 		xml.WriteAttributeString("c", "binary", Ns, type == typeof(byte[]) ? "true" : "false");

@@ -13,7 +13,7 @@ namespace DradeNia.Tests
 	/// <summary>
 	/// Against the cloud stand-in that stubs/start-cloud.sh starts.
 	/// </summary>
-	public class CloudTests
+	public class CloudTests : IClassFixture<CloudRows>
 	{
 		const string Cloud = "https://service.example/";
 
@@ -34,12 +34,17 @@ namespace DradeNia.Tests
 		}
 
 		[Fact]
+		public void ColumnNamesWithQuotesReadBack()
+		{
+			Assert.Equal("abcd", CloudSqlMisc.OpenScalar("SELECT CONCAT('ab', 'cd')", Cloud));
+		}
+
+		[Fact]
 		public async Task ScalarsRowsAffectedAndOutputParameters()
 		{
 			Assert.Equal(42L, CloudSqlMisc.OpenScalar("SELECT 40 + CAST(@pTwo AS SIGNED)", Cloud, new CloudSqlParameter("@pTwo", CloudSqlDbType.Int32) { Value = 2 }));
 
-			await CloudSqlMisc.OpenNonQueryAsync("CREATE TABLE IF NOT EXISTS scratch (n INT)", Cloud);
-			Assert.Equal(3, await CloudSqlMisc.OpenNonQueryAsync("INSERT INTO scratch VALUES (1), (2), (3)", Cloud));
+			Assert.Equal(3, await CloudSqlMisc.OpenNonQueryAsync("CREATE TEMPORARY TABLE scratch (n INT); INSERT INTO scratch VALUES (1), (2), (3)", Cloud));
 
 			var doubled = new CloudSqlParameter("@pOut", CloudSqlDbType.Int64) { Direction = ParameterDirection.Output };
 			await CloudSqlMisc.OpenNonQueryAsync("SET @pOut = @pIn * 2", Cloud, new CloudSqlParameter("@pIn", CloudSqlDbType.Int32) { Value = 21 }, doubled);

@@ -83,7 +83,7 @@ namespace DradeNia.Tests
 		}
 	}
 
-	public class SendPatientTests : IDisposable
+	public class SendPatientTests : IClassFixture<SettingsFiles>, IDisposable
 	{
 		public void Dispose() => StandIns.CloseBestPractice();
 

@@ -67,6 +67,7 @@ namespace DradeNia.Tests
 
 			Assert.NotEqual(data, encoded);
 			Assert.Equal(data, (byte[])AESReader.Decode(encoded, typeof(byte[]), false, key));
+			Assert.Equal(new byte[] { 0xDE, 0xAD }, AESReader.Decode(AESWriter.Encode(new byte[] { 0xDE, 0xAD }, true, key), typeof(byte[]), true, key));
 			Assert.Equal("note", AESReader.Decode(AESWriter.Encode("note", true, key), typeof(string), true, key));
 			Assert.Null(AESReader.Decode(AESWriter.Encode(null, true, key), typeof(string), true, key));
 		}

@@ -45,7 +45,7 @@ namespace DradeNia.Tests
 		}
 	}
 
-	public class SettingsTests
+	public class SettingsTests : IClassFixture<SettingsFiles>
 	{
 		[Fact]
 		public void ASettingLoadsUnderAllItsNames()

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace DradeNia.Tests
 {
-	public class CubeSettingsTests
+	public class CubeSettingsTests : IClassFixture<SettingsFiles>
 	{
 		[Fact]
 		public void VerifySettingsWantsTheFormsSettings()
@@ -82,7 +82,7 @@ namespace DradeNia.Tests
 		}
 	}
 
-	public class UninstallTests
+	public class UninstallTests : IClassFixture<SettingsFiles>
 	{
 		static readonly string ProgramFiles = Path.Combine(Path.GetTempPath(), "uninstall-test");
 

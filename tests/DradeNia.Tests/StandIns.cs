@@ -1,7 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
+using CloudSql;
+using DradeNia.Logic;
 
 namespace DradeNia.Tests
 {
@@ -52,6 +55,43 @@ namespace DradeNia.Tests
 				bp.Kill();
 				bp.WaitForExit();
 			}
+		}
+	}
+
+	/// <summary>
+	/// Puts both settings files back as they were before the tests of a class.
+	/// </summary>
+	public sealed class SettingsFiles : IDisposable
+	{
+		static readonly (string Folder, string File)[] Files = { (SettingsConfig.DATA_DIRECTORY, SettingsConfig.APPLICATION_SETTINGS_PATH), (SettingsConfig.USER_DATA_DIRECTORY, SettingsConfig.USER_SETTINGS_PATH) };
+		readonly byte[][] before = Files.Select(f => File.Exists(f.File) ? File.ReadAllBytes(f.File) : null).ToArray();
+
+		public void Dispose()
+		{
+			for (int i = 0; i < Files.Length; i++)
+				if (before[i] != null)
+				{
+					Directory.CreateDirectory(Files[i].Folder);
+					File.WriteAllBytes(Files[i].File, before[i]);
+				}
+				else if (File.Exists(Files[i].File))
+					File.Delete(Files[i].File);
+		}
+	}
+
+	/// <summary>
+	/// Puts the rows of the cloud stand-in's tables back as they were before the tests of a class.
+	/// </summary>
+	public sealed class CloudRows : IDisposable
+	{
+		public CloudRows() => Each("CREATE OR REPLACE TABLE {0}_before AS SELECT * FROM {0}");
+
+		public void Dispose() => Each("DELETE FROM {0}; INSERT INTO {0} SELECT * FROM {0}_before; DROP TABLE {0}_before");
+
+		static void Each(string sql)
+		{
+			foreach (var table in new[] { "sites", "devices", "settings", "clicks" })
+				CloudSqlMisc.OpenNonQuery(string.Format(sql, table), "https://service.example/");
 		}
 	}
 }
