@@ -1006,6 +1006,7 @@ namespace CloudSql
 			if (RecordSetIndex < Results.Count - 1)
 			{
 				++RecordSetIndex;
+				RecordIndex = -1;
 				return true;
 			}
 

@@ -458,8 +458,8 @@ namespace CloudSql
                 postdata.Add("directions", postDirections);
                 postdata.Add("types", postTypes);
 
-                // Send password if set
-                if (Connection.Password != null) {
+                // Send password if set, and only over SSL
+                if (Connection.Password != null && Connection.UseSSL) {
                     // Password and username are left out entirely when null, not sent empty.
                     postdata.Add("password", Connection.Password);
                 }
@@ -501,7 +501,7 @@ namespace CloudSql
                     // same fields. A second failure, or any other HttpRequestException, reaches
                     // the outer catch and becomes a CloudSqlException.
                     if (e.Message.Contains("closed unexpectedly") || e.Message.Contains("expected to be kept alive was closed by the server")) {
-                        result = await CloudSqlMisc.Client.PostAsync(Connection.WebAddress, new FormUrlEncodedContent(postdata)).ConfigureAwait(false);
+                        result = await CloudSqlMisc.Client.PostAsync(Connection.WebAddress, new StringContent(PostDataToString(postdata), Encoding.UTF8, "application/x-www-form-urlencoded")).ConfigureAwait(false);
                     } else {
                         throw;
                     }

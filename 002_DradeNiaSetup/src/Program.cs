@@ -61,10 +61,10 @@ namespace DradeNia.Setup
                     if (e.InnerException != null)
                     {
                         MessageBox.Show(e.Message + "\n" + e.StackTrace + "\n" + e.InnerException.Message + "\n" + e.InnerException.StackTrace);
-                        frmSetup.UpdateStep(1, "Failed to validate Best Practice", false);
-                        frmSetup.SetStepsFailure();
-                        return;
                     }
+                    frmSetup.UpdateStep(1, "Failed to validate Best Practice", false);
+                    frmSetup.SetStepsFailure();
+                    return;
                 }
 
                 try { BestPractice.Repair(); }
@@ -87,6 +87,7 @@ namespace DradeNia.Setup
                         catch (Exception ex)
                         {
                             frmSetup.UpdateStep(2, String.Format("Unable to end process: {0} ({1})", processes[a], ex.Message), false);
+                            frmSetup.SetStepsFailure();
                             return;
                         }
                         processes[a].Dispose();
@@ -152,8 +153,8 @@ namespace DradeNia.Setup
 
                 foreach (RegistryView registryView in new RegistryView[] { RegistryView.Registry32, RegistryView.Registry64 })
                 {
-                    var rkCU = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView);
-                    var rk = rkCU.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
+                    using var rkCU = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView);
+                    using var rk = rkCU.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
                     if (rk.GetValue("BPMicroDerm") != null)
                     {
                         try

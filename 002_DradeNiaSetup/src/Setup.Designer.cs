@@ -334,13 +334,13 @@ namespace DradeNia.Setup
 
 			frmSetup.Shown += (s, e) =>
 			{
-				frmSetup.WorkingThread = new Thread(new ThreadStart(async () =>
+				frmSetup.WorkingThread = new Thread(new ThreadStart(() =>
 				{
 					// Putting a quick buffer in here. Sometimes form closes and it messes stuff up
 
 					while (!frmSetup.SetupComplete)
 					{
-						await Task.Delay(25);
+						Thread.Sleep(25);
 					}
 
 					callback.Invoke((Setup)s);

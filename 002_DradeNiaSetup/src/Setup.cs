@@ -23,11 +23,12 @@ namespace DradeNia.Setup
 		{
 			// The uninstall entry is written only when the key is absent, so a reinstall keeps the
 			// first install's values, including InstallDate.
-			if (Registry.LocalMachine.OpenSubKey(SettingsConfig.REGISTRY_KEY_UNINSTALL) == null)
+			using RegistryKey uninstallKey = Registry.LocalMachine.OpenSubKey(SettingsConfig.REGISTRY_KEY_UNINSTALL);
+			if (uninstallKey == null)
 			{
 				try
 				{
-					RegistryKey newRegKey = Registry.LocalMachine.CreateSubKey(SettingsConfig.REGISTRY_KEY_UNINSTALL);
+					using RegistryKey newRegKey = Registry.LocalMachine.CreateSubKey(SettingsConfig.REGISTRY_KEY_UNINSTALL);
 					newRegKey.SetValue("DisplayName", "DradeNia");
 					newRegKey.SetValue("UninstallString", SettingsConfig.PROGRAM_DIRECTORY + @"\uninstall.exe");
 					newRegKey.SetValue("DisplayIcon", SettingsConfig.PROGRAM_DIRECTORY + @"\Resources\EVBENO_Logo.ico");
@@ -38,7 +39,7 @@ namespace DradeNia.Setup
 				}
 				catch (Exception ex)
 				{
-					new ScrollableMessageBox(ex.ToString(), "An error occurred while trying to create the DradeNia registry keys, the error is as follows:", "Error creating registry key");
+					new ScrollableMessageBox(ex.ToString(), "An error occurred while trying to create the DradeNia registry keys, the error is as follows:", "Error creating registry key").ShowDialog();
 				}
 			}
 		}

@@ -173,7 +173,7 @@ namespace DradeNia.Logic
 
             // The device is identified by the SHA-512 of its computer id, which gives 64 bytes to
             // match the parameter size.
-            SHA512 hash = new SHA512CryptoServiceProvider();
+            using SHA512 hash = new SHA512CryptoServiceProvider();
 
             byte[] computerId = Misc.GetComputerId(false);
 
@@ -205,7 +205,7 @@ namespace DradeNia.Logic
                 CommandText = "SELECT `IsBPDeviceRegistered`(@pDeviceHash)"
             };
 
-            SHA512 hash = new SHA512CryptoServiceProvider();
+            using SHA512 hash = new SHA512CryptoServiceProvider();
 
             byte[] computerId = Misc.GetComputerId(false);
 
@@ -249,7 +249,7 @@ namespace DradeNia.Logic
             };
 
             UTF8Encoding encoder = new UTF8Encoding();
-            SHA512 hash = new SHA512CryptoServiceProvider();
+            using SHA512 hash = new SHA512CryptoServiceProvider();
 
             // device id = sha512 hash of computer_UID from hw.dat
             byte[] computerId = Misc.GetComputerId(false);
@@ -364,7 +364,7 @@ namespace DradeNia.Logic
             };
 
             UTF8Encoding encoder = new UTF8Encoding();
-            SHA512 hash = new SHA512CryptoServiceProvider();
+            using SHA512 hash = new SHA512CryptoServiceProvider();
 
             // device id = sha512 hash of computer_UID from hw.dat
             byte[] computerId = Misc.GetComputerId(false);
@@ -446,7 +446,7 @@ namespace DradeNia.Logic
             };
 
             UTF8Encoding encoder = new UTF8Encoding();
-            SHA512 hash = new SHA512CryptoServiceProvider();
+            using SHA512 hash = new SHA512CryptoServiceProvider();
 
             // device id = sha512 hash of computer_UID from hw.dat
             byte[] computerId = Misc.GetComputerId(false);
@@ -608,7 +608,7 @@ namespace DradeNia.Logic
 
 
             UTF8Encoding encoder = new UTF8Encoding();
-            SHA512 hash = new SHA512CryptoServiceProvider();
+            using SHA512 hash = new SHA512CryptoServiceProvider();
 
             // device id = sha512 hash of computer_UID from hw.dat
             byte[] computerId = Misc.GetComputerId(false);
@@ -709,7 +709,7 @@ namespace DradeNia.Logic
 
 
             UTF8Encoding encoder = new UTF8Encoding();
-            SHA512 hash = new SHA512CryptoServiceProvider();
+            using SHA512 hash = new SHA512CryptoServiceProvider();
 
             // device id = sha512 hash of computer_UID from hw.dat
             byte[] computerId = Misc.GetComputerId(false);
@@ -740,7 +740,7 @@ namespace DradeNia.Logic
 
                 // An existing site for this email is treated as a request to attach this device to
                 // it, using the stored licence.
-                case -1: /* site already exists; try registering device instead*/ TryRegisterDevice(); return;
+                case -1: /* site already exists; try registering device instead*/ RegisterDeviceWithSite(); return;
 
                 case -2: throw new InstallationSiteException("Machine ID already registered to another installation site."); // machine id already registered (with a different sitename)
 
@@ -766,7 +766,7 @@ namespace DradeNia.Logic
             };
 
             UTF8Encoding encoder = new UTF8Encoding();
-            SHA512 hash = new SHA512CryptoServiceProvider();
+            using SHA512 hash = new SHA512CryptoServiceProvider();
 
             cmd.Parameters.Add(new CloudSqlParameter(
                 "@pEmailHash",
@@ -819,7 +819,7 @@ namespace DradeNia.Logic
             };
 
             UTF8Encoding encoder = new UTF8Encoding();
-            SHA512 hash = new SHA512CryptoServiceProvider();
+            using SHA512 hash = new SHA512CryptoServiceProvider();
 
             cmd.Parameters.Add(new CloudSqlParameter(
                 "@pEmailHash",

@@ -34,7 +34,7 @@ namespace DradeNia.Logic
             // The same UTF-8 encoding is used for hashing and encrypting, so one user name always
             // maps to the same 64-byte SHA-512 hash.
             System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
-            SHA512 hasher = new SHA512CryptoServiceProvider();
+            using SHA512 hasher = new SHA512CryptoServiceProvider();
 
             // The device is identified only by the SHA-512 of its computer id; the raw id is never
             // sent.
@@ -108,7 +108,7 @@ namespace DradeNia.Logic
                     "CALL `UpdateBPSetting`(@pDeviceHash, @pUserHash, @pUser, @pSetting, @pValue, @pDateTime, @pDateTimeOffset, @pSuccess)"
             };
             System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
-            SHA512 hasher = new SHA512CryptoServiceProvider();
+            using SHA512 hasher = new SHA512CryptoServiceProvider();
 
             cmd.Parameters.Add(new CloudSqlParameter("@pDeviceHash", CloudSqlDbType.Binary, 64)
             {
@@ -169,7 +169,7 @@ namespace DradeNia.Logic
                     "CALL `AddDradeNiaClick`(@pDeviceHash, @pUserHash, @pUser, @pDateTime, @pDateTimeOffset, @pSuccess)"
             };
             System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
-            SHA512 hasher = new SHA512CryptoServiceProvider();
+            using SHA512 hasher = new SHA512CryptoServiceProvider();
 
             cmd.Parameters.Add(new CloudSqlParameter("@pDeviceHash", CloudSqlDbType.Binary, 64)
             {
@@ -177,9 +177,7 @@ namespace DradeNia.Logic
             });
             cmd.Parameters.Add(new CloudSqlParameter("@pUserHash", CloudSqlDbType.Binary, 64) { Value = hasher.ComputeHash(encoding.GetBytes(InstallationSite.GetUserName())) });
             cmd.Parameters.Add(new CloudSqlParameter("@pUser", CloudSqlDbType.VarBinary, 48 * 6) { Value = AESWriter.Encode(encoding.GetBytes(InstallationSite.GetUserName()), false, Misc.hex2bin(SettingsConfig.Settings[SettingsConfig.SettingsEnum.SiteLicence].ToString())) });
-            // This uses local time, unlike the UTC timestamps in the setting calls. The offset
-            // parameter is still taken from UtcNow.
-            cmd.Parameters.Add(new CloudSqlParameter("@pDateTime", CloudSqlDbType.DateTime, 8) { Value = DateTime.Now });
+            cmd.Parameters.Add(new CloudSqlParameter("@pDateTime", CloudSqlDbType.DateTime, 8) { Value = DateTime.UtcNow });
             cmd.Parameters.Add(new CloudSqlParameter("@pDateTimeOffset", CloudSqlDbType.SmallInt, 8) { Value = CloudSqlMisc.GetDateTimeOffset(DateTime.UtcNow) });
             cmd.Parameters.Add(new CloudSqlParameter("@pSuccess", CloudSqlDbType.Bit, 8) { Direction = ParameterDirection.Output, Value = 0 });
 

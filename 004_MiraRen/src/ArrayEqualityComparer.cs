@@ -8,6 +8,8 @@ namespace MiraRen
 	{
 		public bool Equals(T[] lhs, T[] rhs)
 		{
+			if (lhs == null || rhs == null)
+				return lhs == rhs;
 			return lhs.SequenceEqual(rhs);
 		}
 		public int GetHashCode(T[] fromMe)

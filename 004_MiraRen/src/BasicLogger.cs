@@ -26,7 +26,7 @@ namespace MiraRen
 		{
 			if (LogFilePath == null) { return; }
 			_SetupLogger();
-			currentLogger.Log(note, args);
+			currentLogger?.Log(note, args);
 		}
 		public void FlushNotes()
 		{

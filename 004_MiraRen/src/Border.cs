@@ -20,7 +20,7 @@ namespace MiraRen
 		}
 		protected override void OnPaint(PaintEventArgs e)
 		{
-			DrawBorder(BorderColor, BackColor, e, BorderWidth, BorderRadius);
+			DrawBorder(BorderColor, BackColor, new PaintEventArgs(e.Graphics, ClientRectangle), BorderWidth, BorderRadius);
 		}
 		public static void DrawBorder(Color borderColor, Color backgroundColor, PaintEventArgs e, int borderWidth, int borderRadius = 0)
 		{
@@ -29,9 +29,9 @@ namespace MiraRen
 		}
 		public static void DrawBorder(Color borderColor, Color backgroundColor, Color interiorColor, PaintEventArgs e, int borderWidth, int borderRadius = 0)
 		{
-			Brush backBrush = new SolidBrush(backgroundColor);
-			Brush interiorBrush = new SolidBrush(interiorColor);
-			Brush borderBrush = new SolidBrush(borderColor);
+			using Brush backBrush = new SolidBrush(backgroundColor);
+			using Brush interiorBrush = new SolidBrush(interiorColor);
+			using Brush borderBrush = new SolidBrush(borderColor);
 			Graphics g = e.Graphics;
 			// The outer path uses radius + borderWidth so its curve stays concentric with the
 			// inner one, which is inset by borderWidth. The background is filled first so the
@@ -39,8 +39,10 @@ namespace MiraRen
 			if (borderRadius > 0)
 			{
 				g.FillRectangle(backBrush, e.ClipRectangle);
-				g.FillPath(borderBrush, Misc.CreateRoundedRectangle(e.ClipRectangle.Left, e.ClipRectangle.Top, e.ClipRectangle.Width, e.ClipRectangle.Height, borderRadius + borderWidth));
-				g.FillPath(interiorBrush, Misc.CreateRoundedRectangle(e.ClipRectangle.Left + borderWidth, e.ClipRectangle.Top + borderWidth, e.ClipRectangle.Width - (borderWidth * 2), e.ClipRectangle.Height - (borderWidth * 2), borderRadius));
+				using (var outerPath = Misc.CreateRoundedRectangle(e.ClipRectangle.Left, e.ClipRectangle.Top, e.ClipRectangle.Width, e.ClipRectangle.Height, borderRadius + borderWidth))
+					g.FillPath(borderBrush, outerPath);
+				using (var innerPath = Misc.CreateRoundedRectangle(e.ClipRectangle.Left + borderWidth, e.ClipRectangle.Top + borderWidth, e.ClipRectangle.Width - (borderWidth * 2), e.ClipRectangle.Height - (borderWidth * 2), borderRadius))
+					g.FillPath(interiorBrush, innerPath);
 			}
 			else
 			{

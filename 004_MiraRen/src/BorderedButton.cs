@@ -31,25 +31,26 @@ namespace MiraRen
 		protected override void OnPaint(PaintEventArgs pevent)
 		{
 			// Parent must be set when this paints, because the corners take Parent.BackColor.
-			Border.DrawBorder(CurrentBorderColor, Parent.BackColor, BackColor, pevent, BorderWidth, BorderRadius);
+			Border.DrawBorder(CurrentBorderColor, Parent.BackColor, BackColor, new PaintEventArgs(pevent.Graphics, ClientRectangle), BorderWidth, BorderRadius);
 			Graphics g = pevent.Graphics;
 			if (Image != null)
 			{
 				// Centres the image at its own pixel size. When disabled, it is drawn through the
 				// attributes from Misc.DrawAsBlackAndWhite.
-				Rectangle imageRect = new Rectangle( (pevent.ClipRectangle.Width - Image.Width) / 2, ( (pevent.ClipRectangle.Height - Image.Height) / 2 ), Image.Width, Image.Height );
+				Rectangle imageRect = new Rectangle( (ClientRectangle.Width - Image.Width) / 2, ( (ClientRectangle.Height - Image.Height) / 2 ), Image.Width, Image.Height );
 				if (Enabled) { g.DrawImage(Image, imageRect); }
 				else { g.DrawImage(Image, imageRect, 0, 0, Image.Width, Image.Height, GraphicsUnit.Pixel, Misc.DrawAsBlackAndWhite(new ImageAttributes())); }
 			}
 			if (Text.Length > 0)
 			{
-				StringFormat sf = new StringFormat
+				using StringFormat sf = new StringFormat
 				{
 					Alignment = StringAlignment.Center,
 					LineAlignment = StringAlignment.Center
 				};
 				// Text is inset by BorderWidth only and uses ForeColor.
-				g.DrawString(Text, Font, new SolidBrush(ForeColor), new RectangleF(BorderWidth, BorderWidth, pevent.ClipRectangle.Width - BorderWidth * 2, pevent.ClipRectangle.Height - BorderWidth * 2), sf);
+				using var textBrush = new SolidBrush(ForeColor);
+				g.DrawString(Text, Font, textBrush, new RectangleF(BorderWidth, BorderWidth, ClientRectangle.Width - BorderWidth * 2, ClientRectangle.Height - BorderWidth * 2), sf);
 			}
 		}
 	}

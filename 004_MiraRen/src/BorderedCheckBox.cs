@@ -81,16 +81,16 @@ namespace MiraRen
 
 		protected override void OnPaint(PaintEventArgs pevent)
 		{
-			Border.DrawBorder(CurrentBorderColor, BackColor, CurrentCheckedStateColor, pevent, BorderWidth, BorderRadius);
+			Border.DrawBorder(CurrentBorderColor, BackColor, CurrentCheckedStateColor, new PaintEventArgs(pevent.Graphics, ClientRectangle), BorderWidth, BorderRadius);
 
 			Graphics g = pevent.Graphics;
 			Image toDraw = GetCurrentImage();
 			if (toDraw != null)
 			{
-				// Centres the image in the clip rectangle. A 100x40 area with a 32x32 image gives
+				// Centres the image in the client area. A 100x40 area with a 32x32 image gives
 				// (34, 4).
-				Rectangle drawRectangle = new Rectangle((pevent.ClipRectangle.Width - toDraw.Width) / 2,
-					(pevent.ClipRectangle.Height - toDraw.Height) / 2, toDraw.Width, toDraw.Height);
+				Rectangle drawRectangle = new Rectangle((ClientRectangle.Width - toDraw.Width) / 2,
+					(ClientRectangle.Height - toDraw.Height) / 2, toDraw.Width, toDraw.Height);
 				// A disabled control draws the same image through greyscale attributes.
 				if (Enabled)
 					g.DrawImage(toDraw, drawRectangle);
@@ -100,8 +100,9 @@ namespace MiraRen
 
 			if (Text.Length > 0)
 			{
-				StringFormat drawFormat = new StringFormat() { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
-				g.DrawString(Text, Font, new SolidBrush(ForeColor), new RectangleF(BorderWidth, BorderWidth, pevent.ClipRectangle.Width - BorderWidth * 2, pevent.ClipRectangle.Height - BorderWidth * 2), drawFormat);
+				using StringFormat drawFormat = new StringFormat() { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+				using var textBrush = new SolidBrush(ForeColor);
+				g.DrawString(Text, Font, textBrush, new RectangleF(BorderWidth, BorderWidth, ClientRectangle.Width - BorderWidth * 2, ClientRectangle.Height - BorderWidth * 2), drawFormat);
 			}
 		}
 

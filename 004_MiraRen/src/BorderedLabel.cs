@@ -59,7 +59,7 @@ namespace MiraRen
 			}
 			// The two shorter constructors pass the same colour as the disabled colour, so a
 			// disabled label looks the same as an enabled one.
-			Border.DrawBorder(Enabled ? BorderColor : DisabledBorderColor, BackColor, intColor, e, BorderWidth, BorderRadius);
+			Border.DrawBorder(Enabled ? BorderColor : DisabledBorderColor, BackColor, intColor, new PaintEventArgs(e.Graphics, ClientRectangle), BorderWidth, BorderRadius);
 			Graphics g = e.Graphics;
 			StringFormat sf = new StringFormat
 			{

@@ -64,13 +64,15 @@ namespace MiraRen
 
 		/// <summary>
 		/// Replaces Items with the enum's names in the order Enum.GetNames returns them.
-		/// SelectedIndex is left as it was.
+		/// SelectedIndex is left as it was, unless it is past the new items: then it is the first.
 		/// </summary>
 		public void GrabEnum(Type grabMe)
 		{
 			Items.Clear();
 			foreach (string name in Enum.GetNames(grabMe))
 				Items.Add(name);
+			if (_SelectedIndex >= Items.Count)
+				SelectedIndex = 0;
 		}
 
 		protected override void OnClick(EventArgs e)
@@ -129,42 +131,42 @@ namespace MiraRen
 				int borderWidth = ParentListBox.BorderWidth;
 				int borderRadius = ParentListBox.BorderRadius;
 				Graphics g = e.Graphics;
-				Brush backBrush = new SolidBrush(BackColor), selectedItemBrush = new SolidBrush(SelectedItemColour), tempBrush = new SolidBrush(ParentListBox.BorderColor), textBrush = new SolidBrush(ForeColor);
-				Brush whiteInnerBrush = new SolidBrush(Color.FromArgb(200, 255, 255));
+				using Brush backBrush = new SolidBrush(BackColor), selectedItemBrush = new SolidBrush(SelectedItemColour), tempBrush = new SolidBrush(ParentListBox.BorderColor), textBrush = new SolidBrush(ForeColor);
+				using Brush whiteInnerBrush = new SolidBrush(Color.FromArgb(200, 255, 255));
 				int doubleInsetBorderWidth = (borderRadius + borderWidth);
-				Border.DrawBorder(ParentListBox.BorderColor, BackColor, e, borderWidth, borderRadius);
+				Border.DrawBorder(ParentListBox.BorderColor, BackColor, new PaintEventArgs(e.Graphics, ClientRectangle), borderWidth, borderRadius);
 
-				g.FillPath(whiteInnerBrush, Misc.CreateRoundedRectangle(e.ClipRectangle.X + borderWidth, e.ClipRectangle.Y + borderWidth, e.ClipRectangle.Width - 2 * borderWidth, height - borderWidth * 3 / 2, borderRadius));
-				g.FillRectangle(whiteInnerBrush, e.ClipRectangle.Left + borderWidth, height - borderWidth / 2 - doubleInsetBorderWidth, e.ClipRectangle.Width - 2 * borderWidth, doubleInsetBorderWidth);
+				g.FillPath(whiteInnerBrush, Misc.CreateRoundedRectangle(ClientRectangle.X + borderWidth, ClientRectangle.Y + borderWidth, ClientRectangle.Width - 2 * borderWidth, height - borderWidth * 3 / 2, borderRadius));
+				g.FillRectangle(whiteInnerBrush, ClientRectangle.Left + borderWidth, height - borderWidth / 2 - doubleInsetBorderWidth, ClientRectangle.Width - 2 * borderWidth, doubleInsetBorderWidth);
 
-				g.FillRectangle(tempBrush, e.ClipRectangle.Left, e.ClipRectangle.Top + height - borderWidth / 2, e.ClipRectangle.Width, borderWidth);
+				g.FillRectangle(tempBrush, ClientRectangle.Left, ClientRectangle.Top + height - borderWidth / 2, ClientRectangle.Width, borderWidth);
 				// Middle rows get a plain rectangle, and the first row leaves out the half border
 				// above it. The last row is rounded at the bottom, with a square strip covering
 				// its rounded top corners.
 				if (selected > 0 && selected < ParentListBox.Items.Count - 1)
 				{
-					g.FillRectangle(selectedItemBrush, e.ClipRectangle.X + borderWidth, e.ClipRectangle.Y + (selected + 1) * height, e.ClipRectangle.Width - borderWidth * 2, height);
+					g.FillRectangle(selectedItemBrush, ClientRectangle.X + borderWidth, ClientRectangle.Y + (selected + 1) * height, ClientRectangle.Width - borderWidth * 2, height);
 				}
 				else if (selected == 0)
 				{
-					g.FillRectangle(selectedItemBrush, e.ClipRectangle.X + borderWidth, e.ClipRectangle.Y + borderWidth / 2 + height, e.ClipRectangle.Width - borderWidth * 2, height - borderWidth / 2);
+					g.FillRectangle(selectedItemBrush, ClientRectangle.X + borderWidth, ClientRectangle.Y + borderWidth / 2 + height, ClientRectangle.Width - borderWidth * 2, height - borderWidth / 2);
 				}
 				else if (selected == ParentListBox.Items.Count - 1)
 				{
-					g.FillPath(selectedItemBrush, Misc.CreateRoundedRectangle(e.ClipRectangle.X + borderWidth, e.ClipRectangle.Y + (selected + 1) * height + borderWidth,
-						e.ClipRectangle.Width - borderWidth * 2, height - borderWidth * 2, ParentListBox.BorderRadius));
-					g.FillRectangle(selectedItemBrush, e.ClipRectangle.X + borderWidth, e.ClipRectangle.Y + (selected + 1) * height, e.ClipRectangle.Width - borderWidth * 2, doubleInsetBorderWidth);
+					g.FillPath(selectedItemBrush, Misc.CreateRoundedRectangle(ClientRectangle.X + borderWidth, ClientRectangle.Y + (selected + 1) * height + borderWidth,
+						ClientRectangle.Width - borderWidth * 2, height - borderWidth * 2, ParentListBox.BorderRadius));
+					g.FillRectangle(selectedItemBrush, ClientRectangle.X + borderWidth, ClientRectangle.Y + (selected + 1) * height, ClientRectangle.Width - borderWidth * 2, doubleInsetBorderWidth);
 				}
 
 				StringFormat drawFormat = new StringFormat() { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
-				RectangleF innerDrawRectangle = new RectangleF() { X = e.ClipRectangle.X + borderWidth, Width = e.ClipRectangle.Width - borderWidth * 2, Height = height - borderWidth * 2, Y = e.ClipRectangle.Y + borderWidth };
+				RectangleF innerDrawRectangle = new RectangleF() { X = ClientRectangle.X + borderWidth, Width = ClientRectangle.Width - borderWidth * 2, Height = height - borderWidth * 2, Y = ClientRectangle.Y + borderWidth };
 
 				// This indexes Items with SelectedIndex, so Items must be non-empty when the popup
 				// opens.
 				g.DrawString(ParentListBox.Items[ParentListBox.SelectedIndex], ParentListBox.Font, textBrush, innerDrawRectangle, drawFormat);
 				for (int i = 0; i < ParentListBox.Items.Count; i++)
 				{
-					innerDrawRectangle.Y = e.ClipRectangle.Y + (i + 1) * height + borderWidth;
+					innerDrawRectangle.Y = ClientRectangle.Y + (i + 1) * height + borderWidth;
 					g.DrawString(ParentListBox.Items[i], ParentListBox.Font, textBrush, innerDrawRectangle, drawFormat);
 				}
 			}
@@ -210,6 +212,7 @@ namespace MiraRen
 
 		private void tmrDuration_Tick(object sender, EventArgs e)
 		{
+			tmrDuration.Dispose();
 			Close();
 		}
 

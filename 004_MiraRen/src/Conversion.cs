@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text.RegularExpressions;
 
 namespace MiraRen {
@@ -150,7 +151,7 @@ namespace MiraRen {
 				string expr = op.Value;
 				decimal secondNum = 0M;
 				if (!expr.Equals("_")) {
-					secondNum = decimal.Parse(num.Value);
+					secondNum = decimal.Parse(num.Value, CultureInfo.InvariantCulture);
 					num = num.NextMatch();
 				}
 
@@ -182,8 +183,8 @@ namespace MiraRen {
 		}
 
 		/// <summary>
-		/// Rounds half away from zero by adding 0.5 or -0.5 before ChangeType; for integral T, e.g.
-		/// 2.54 cm from 1 inch gives 3.04, then 3. For floating types the 0.5 stays in the result.
+		/// For integral T, rounds half away from zero by adding 0.5 or -0.5 and truncating, e.g.
+		/// 2.54 cm from 1 inch gives 3.04, then 3. Floating and decimal T keep the exact result.
 		/// </summary>
 		public static T GetConversion<T>(T value, UnitType convertFrom, UnitType convertTo) where T : IConvertible {
 			decimal result = GetConversionDec(Convert.ToDecimal(value), convertFrom, convertTo);
@@ -192,7 +193,9 @@ namespace MiraRen {
 				round = -0.5M;
 			}
 
-			return (T)Convert.ChangeType(result + round, typeof(T));
+			if (value is float || value is double || value is decimal)
+				return (T)Convert.ChangeType(result, typeof(T));
+			return (T)Convert.ChangeType(decimal.Truncate(result + round), typeof(T));
 		}
 	}
 }

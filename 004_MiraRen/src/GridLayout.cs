@@ -427,7 +427,7 @@ public class GridLayout
     {
         // A default rectangle means the whole client size of the target control.
         if (areaToFill.IsEmpty)
-            areaToFill = new Rectangle(0, 0, applyToMe.Width, applyToMe.Height);
+            areaToFill = applyToMe.ClientRectangle;
 
         int minWidth;
         int minHeight;
@@ -446,9 +446,10 @@ public class GridLayout
                 return false;
 
             // The cast applies to the whole difference before halving, so the grid is centred with
-            // integer rounding.
-            startX = (int)(areaToFill.Width - minWidth * factor) / 2 + areaToFill.Left;
-            startY = (int)(areaToFill.Height - minHeight * factor) / 2 + areaToFill.Top;
+            // integer rounding. The margin is added here because the column offsets below include
+            // only padding.
+            startX = (int)(areaToFill.Width - minWidth * factor) / 2 + areaToFill.Left + HorizontalMargin;
+            startY = (int)(areaToFill.Height - minHeight * factor) / 2 + areaToFill.Top + VerticalMargin;
         }
         else
         {

@@ -90,10 +90,11 @@ public class ImageButton : Button
         Graphics g = pevent.Graphics;
 
         // The parent's colour is painted first so transparent parts of the image blend with the
-        // parent. The image is then stretched to the clip rectangle.
-        g.FillRectangle(new SolidBrush(Parent.BackColor), pevent.ClipRectangle);
+        // parent. The image is then stretched to the client area.
+        using (var backBrush = new SolidBrush(Parent.BackColor))
+            g.FillRectangle(backBrush, pevent.ClipRectangle);
 
-        g.DrawImage(Image, pevent.ClipRectangle);
+        g.DrawImage(Image, ClientRectangle);
     }
 }
 }

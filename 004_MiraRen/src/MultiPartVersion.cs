@@ -302,7 +302,7 @@ namespace MiraRen
 				throw new ArgumentNullException("fixMe");
 
 			// Replace any commas with periods, to conform to our version format
-			fixMe = fixMe.Replace(',', '.').Trim();
+			fixMe = fixMe.Replace(", ", ".").Replace(',', '.').Trim();
 
 			return fixMe;
 		}

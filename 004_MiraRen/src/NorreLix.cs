@@ -55,6 +55,9 @@ namespace MiraRen
 			}
 			if (m.Msg == 0x247)//WM_POINTERUP
 			{
+				// A handled pointer message is not turned into mouse messages, so no WM_LBUTTONUP
+				// follows to clear the flag.
+				ignoreMouseUp = false;
 				if (CanHoldDown) { StopTimer(); }
 				base.OnMouseUp(new MouseEventArgs(MouseButtons.Left, 1, Width / 2, Height / 2, 0));
 				return;

@@ -107,6 +107,7 @@ namespace MiraRen
 					this.BasePipe = pipe;
 				}
 				catch (TimeoutException) { pipe.Dispose(); }
+				catch { pipe.Dispose(); throw; }
 
 				// Only a timeout is handled above. Any other connection error propagates to the
 				// caller.

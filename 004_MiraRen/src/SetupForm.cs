@@ -449,20 +449,24 @@ namespace MiraRen
         /// <summary>
         /// Runs on the calling worker thread. Wait blocks until Next or close releases the
         /// semaphore, and the Release afterwards restores the count to 1 for the next
-        /// SetInclusions.
+        /// SetInclusions. The check boxes are changed on the UI thread.
         /// </summary>
         private void WaitForInclusions()
         {
             //Note that Close() won't get called because the main form can't lock on a WaitForInclusions()
             // call while it's already closing...
             InclusionSemaphore.Wait();
-            foreach (var v in CheckBoxInclusions)
+            // A closed window has no check boxes left to freeze.
+            if (!_IsClosed) Invoke(new Action(() =>
             {
-                // Freezes the answers so later clicks cannot change inclusions the caller is
-                // already reading.
-                v.Key.Enabled = false;
-                v.Key.CheckedChanged -= ChkInclusion_CheckChanged;
-            }
+                foreach (var v in CheckBoxInclusions)
+                {
+                    // Freezes the answers so later clicks cannot change inclusions the caller is
+                    // already reading.
+                    v.Key.Enabled = false;
+                    v.Key.CheckedChanged -= ChkInclusion_CheckChanged;
+                }
+            }));
             InclusionSemaphore.Release(); //and don't call WaitHandleSemaphore.Release, because this
             //... is run from this class's event handler on successful inclusion.
         }
@@ -668,6 +672,7 @@ namespace MiraRen
             var frmSetup = new SetupForm(text, logFile, setupImage, formIcon);
 
             Thread thSetupThread = new Thread(delegate () { Application.Run(frmSetup); });
+            thSetupThread.SetApartmentState(ApartmentState.STA);
             thSetupThread.Start();
 
             frmSetup.WaitHandleSemaphore.Wait();
@@ -797,7 +802,7 @@ namespace MiraRen
                 var e = pevent.Graphics;
                 var stringSize = e.MeasureString(Text, Font);
 
-                SolidBrush backBrush = new SolidBrush(BackColor);
+                using SolidBrush backBrush = new SolidBrush(BackColor);
                 e.FillRectangle(backBrush, 0, 0, Width, Height);
 
                 SolidBrush foreBrush;
@@ -810,6 +815,7 @@ namespace MiraRen
                     foreBrush = (SolidBrush)Brushes.Silver;
                 }
                 e.DrawString(Text, Font, foreBrush, (Width - stringSize.Width) / 2, (Height - stringSize.Height) / 2);
+                if (Enabled) foreBrush.Dispose();
             }
 
             public RectangleButton(string text, Color textColor, Font fontToUse, EventHandler handler)

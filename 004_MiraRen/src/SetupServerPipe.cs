@@ -91,6 +91,9 @@ public class SetupServerPipe : ISetup, IDisposable {
 			// after this returns.
 			current.IsEnabled = toModify.IsEnabled;
 			current.IsIncluded = toModify.IsIncluded;
+			// Children are paired the same way, after the entries of this level.
+			foreach (var child in current.Children) currentValues.Enqueue(child);
+			foreach (var child in toModify.Children) modifings.Enqueue(child);
 		}
 	}
 
@@ -110,10 +113,13 @@ public class SetupServerPipe : ISetup, IDisposable {
 	public void Dispose() {
 		var toSend = Encoding.UTF8.GetBytes("Dispose");
 		// Dispose always announces "Dispose" to the client, even when the pipe itself stays open.
-		BasePipe.Write(toSend, 0, toSend.Length);
-		BasePipe.WaitForPipeDrain();    // Wait for the client to read the message
-		if (CloseBasePipeOnDispose) {
-			BasePipe.Dispose();
+		try {
+			BasePipe.Write(toSend, 0, toSend.Length);
+			BasePipe.WaitForPipeDrain();    // Wait for the client to read the message
+		} finally {
+			if (CloseBasePipeOnDispose) {
+				BasePipe.Dispose();
+			}
 		}
 	}
 
@@ -122,10 +128,10 @@ public class SetupServerPipe : ISetup, IDisposable {
 		await BasePipe.WriteAsync(toSend, 0, toSend.Length).ConfigureAwait(false);
 		await Task.Run(() => BasePipe.WaitForPipeDrain()).ConfigureAwait(false);    // Wait for the client to read the message
 
-		// The reply is read into the 8-byte send buffer, so only a reply of exactly "Conclude"
-		// passes. A shorter read leaves old bytes in the buffer and so fails the check.
-		await BasePipe.ReadAsync(toSend, 0, toSend.Length).ConfigureAwait(false);
-		var result = Encoding.UTF8.GetString(toSend);
+		// The reply is read into the 8-byte send buffer, and only the bytes read are compared, so
+		// only a reply of exactly "Conclude" passes.
+		int read = await BasePipe.ReadAsync(toSend, 0, toSend.Length).ConfigureAwait(false);
+		var result = Encoding.UTF8.GetString(toSend, 0, read);
 
 		if (!object.Equals(result, "Conclude")) {
 			throw new InvalidOperationException($"Unexpected returned value: {result} ({Misc.bin2hex(toSend)}).");

@@ -26,7 +26,7 @@ public class TextButton : Button {
 
 		// The whole client area is filled first, because AllPaintingInWmPaint skips the separate
 		// background erase.
-		var backBrush = new SolidBrush(BackColor);
+		using var backBrush = new SolidBrush(BackColor);
 		graphics.FillRectangle(backBrush, 0, 0, Width, Height);
 
 		Brush foreBrush;
@@ -37,6 +37,7 @@ public class TextButton : Button {
 			foreBrush = Brushes.Silver;
 		}
 		graphics.DrawString(Text, Font, foreBrush, (Width - proposedSize.Width) / 2f, (Height - proposedSize.Height) / 2f);
+		if (Enabled) foreBrush.Dispose();
 
 	}
 

@@ -363,6 +363,15 @@ namespace MiraRen
             return true;
         }
 
+        /// <summary>
+        /// Passes only a value that Fix would accept unchanged.
+        /// </summary>
+        public override bool Test(T testMe)
+        {
+            T fixedValue = testMe;
+            return Fix(ref fixedValue) && (testMe == null || testMe.CompareTo(fixedValue) == 0);
+        }
+
         public override string ToJSON()
         {
             string json = Limit.ModifyJSONForAdding(base.ToJSON());

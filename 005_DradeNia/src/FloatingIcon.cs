@@ -69,7 +69,7 @@ namespace DradeNia
 
             // Re-snaps after a resolution or monitor change so the icon does not end up off
             // screen.
-            SystemEvents.DisplaySettingsChanged += (s, e) => this.OnDisplaySettingsChanged();
+            SystemEvents.DisplaySettingsChanged += this.OnDisplaySettingsChanged;
 
             // Without polling nothing would ever enable visibility, so it is allowed immediately.
             AllowVisible = !isPolling;
@@ -301,7 +301,7 @@ namespace DradeNia
         }
 
 
-        private void OnDisplaySettingsChanged()
+        private void OnDisplaySettingsChanged(object sender, EventArgs e)
         {
             SnapToEdge();
         }
@@ -410,7 +410,7 @@ namespace DradeNia
             }
 
             // verify setting data for both Microderm and Cube
-            SettingsConfig.Verify(this.DataSystem.ToCode(), currentPatient);
+            if (!SettingsConfig.Verify(this.DataSystem.ToCode(), currentPatient)) return;
 
             // verify date of birth of patient
             if (currentPatient.BirthDate == null)
@@ -461,6 +461,7 @@ namespace DradeNia
 
         protected override void Dispose(bool disposing)
         {
+            SystemEvents.DisplaySettingsChanged -= this.OnDisplaySettingsChanged;
             if (disposing && (components != null))
             {
                 Logging.SendNote(false, "Dispose");

@@ -274,7 +274,7 @@ namespace DradeNia
 
 			try
 			{
-				SettingsConfig.Verify(CubeOrMicroDerm, CurrentPatient);
+				if (!SettingsConfig.Verify(CubeOrMicroDerm, CurrentPatient)) return;
 			}
 			catch (Exception ex)
 			{

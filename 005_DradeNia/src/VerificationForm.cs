@@ -55,9 +55,10 @@ namespace DradeNia
 				// Detached while verification runs, so further clicks cannot start a second save
 				// or verification.
 				btnSave.Click -= btnSave_ClickAsync;
+				string email = txtSiteEmail.Text, licence = txtVerification.Text;
 				await System.Threading.Tasks.Task.Run(async () =>
 				{
-					await SettingsConfig.VerifyDetailsAsync(txtSiteEmail.Text, txtVerification.Text);
+					await SettingsConfig.VerifyDetailsAsync(email, licence);
 				});
 				btnSave.Click += btnSave_ClickAsync;
 				Close();

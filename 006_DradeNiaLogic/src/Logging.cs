@@ -90,11 +90,10 @@ namespace DradeNia.Logic
 			}
 			catch (IOException ex)
 			{
-				// A file held by another process is skipped silently; the lines stay queued, but
-				// the timer is not re-armed here, so they wait for the next TestLog or FlushNote.
-				if (ex.Message.EndsWith("because it is being used by another process."))
-					return;
-				throw;
+				// A file held by another process is skipped silently; the lines stay queued and
+				// the timer below is re-armed, so they are written on its next run.
+				if (!ex.Message.EndsWith("because it is being used by another process."))
+					throw;
 			}
 
 			// The timer is disposed and nulled so TestLog can arm a new one; it is re-armed only

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Security.AccessControl;
+using System.Security.Principal;
 
 using Microsoft.Win32;
 using System.Diagnostics;
@@ -146,6 +147,7 @@ namespace DradeNia.Logic
 			if (!File.Exists(_MicroDermPath))
 			{
 				errorDetails = "MicroDerm exe doesn't exist in expected location!";
+				_MicroDermPath = null;
 				return false;
 			}
 
@@ -156,13 +158,13 @@ namespace DradeNia.Logic
 			if (ch.Equals("/") || ch.Equals("\\"))
 				GDTImportFileName = GDTImportFileName.Substring(1);
 
-			// The exchange folder is created if missing, with Everyone given full control over
-			// files created in it. InheritOnly means the rule does not cover the folder itself.
+			// The exchange folder is created if missing, with the current user given full control
+			// over files created in it. InheritOnly means the rule does not cover the folder itself.
 			if (!Directory.Exists(GDTImportPathName))
 			{
 				DirectorySecurity sec = new DirectorySecurity();
 				// using the FileSystemAccessRule for simplicity 
-				sec.AddAccessRule(new FileSystemAccessRule("Everyone", FileSystemRights.FullControl, InheritanceFlags.ObjectInherit, PropagationFlags.InheritOnly, AccessControlType.Allow));
+				sec.AddAccessRule(new FileSystemAccessRule(WindowsIdentity.GetCurrent().User, FileSystemRights.FullControl, InheritanceFlags.ObjectInherit, PropagationFlags.InheritOnly, AccessControlType.Allow));
 				Directory.CreateDirectory(GDTImportPathName).SetAccessControl(sec);
 			}
 

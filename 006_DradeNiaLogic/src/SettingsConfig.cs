@@ -230,12 +230,6 @@ namespace DradeNia.Logic
 								return;
 							}
 						}
-						finally
-						{
-							// This finally also runs on the continue after an IOException, so the
-							// second branch never retries; only the first-load path loops.
-							loading = false;
-						}
 
 					}
 				}
@@ -271,9 +265,11 @@ namespace DradeNia.Logic
 
 
 
-		public static void Verify(object CubeOrMicroDerm, BestPracticePatient CurrentPatient)
+		/// <summary>
+		/// Returns false when the microDERM is not installed or the patient is no longer the current one.
+		/// </summary>
+		public static bool Verify(object CubeOrMicroDerm, BestPracticePatient CurrentPatient)
 		{
-			// Checks and logs only; the early return leaves the caller unaware of the result.
 			if (CubeOrMicroDerm.ToString() == "microderm")
 			{
 				if (!Microderm.IsMicroDermInstalled(out var error) || CurrentPatient == null || !CurrentPatient.IsCurrentPatient())
@@ -285,9 +281,10 @@ namespace DradeNia.Logic
 					}
 					else
 						Logging.SendNote("BtnDradeNia_Click stopped {0}", CurrentPatient == null ? "null" : "not null");
-					return;
+					return false;
 				}
 			}
+			return true;
 		}
 
 

@@ -109,7 +109,7 @@ namespace DradeNia.Uninstall
                         // the value is missing. Either case fails this step. Writing under HKLM
                         // needs administrator rights.
                         Registry.LocalMachine.DeleteSubKey(SettingsConfig.REGISTRY_KEY_UNINSTALL);
-                        RegistryKey rk = Registry.LocalMachine.OpenSubKey(SettingsConfig.REGISTRY_KEY_STARTUP, true);
+                        using RegistryKey rk = Registry.LocalMachine.OpenSubKey(SettingsConfig.REGISTRY_KEY_STARTUP, true);
                         rk.DeleteValue("DradeNia");
                     }
                     catch (Exception ex)
@@ -152,7 +152,7 @@ namespace DradeNia.Uninstall
                         // This is the same registry removal as in the keep-data branch, reported
                         // under step 4 instead of 3.
                         Registry.LocalMachine.DeleteSubKey(SettingsConfig.REGISTRY_KEY_UNINSTALL);
-                        RegistryKey rk = Registry.LocalMachine.OpenSubKey(SettingsConfig.REGISTRY_KEY_STARTUP, true);
+                        using RegistryKey rk = Registry.LocalMachine.OpenSubKey(SettingsConfig.REGISTRY_KEY_STARTUP, true);
                         rk.DeleteValue("DradeNia");
                     }
                     catch (Exception ex)

@@ -108,7 +108,7 @@ namespace BraraTix.BestPracticeInterface
         internal static void SendNote(bool alwaysWrite, string content, params object[] args)
         {
             if (AddLog == null) return;
-            AddLog.Invoke(alwaysWrite, string.Format(content, args));
+            AddLog.Invoke(alwaysWrite, args.Length == 0 ? content : string.Format(content, args));
         }
 
         /// <summary>
@@ -340,7 +340,7 @@ namespace BraraTix.BestPracticeInterface
         {
             if (!IsInstalled) return;
 
-            //grant SID local machine everyone full control
+            //grant SID local machine everyone read access
             using (var lm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
             {
                 using (var bp = lm.OpenSubKey(BASE_REGISTRY_KEY, true))
@@ -348,7 +348,7 @@ namespace BraraTix.BestPracticeInterface
                     var ac = bp.GetAccessControl();
                     ac.SetAccessRule(
                         new RegistryAccessRule(new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.WorldSid, null),
-                        RegistryRights.FullControl,
+                        RegistryRights.ReadKey,
                         System.Security.AccessControl.InheritanceFlags.ContainerInherit,
                         System.Security.AccessControl.PropagationFlags.None,
                         System.Security.AccessControl.AccessControlType.Allow));
@@ -365,7 +365,6 @@ namespace BraraTix.BestPracticeInterface
             //      C:\Windows\Microsoft.NET\assembly\GAC_MSIL
             //      C:\Windows\Microsoft.NET\assembly\GAC_32
 
-            Environment.CurrentDirectory = supportDirectory;
             //      C:\Program Files\Best Practice Software\BPS\BPSupport\
 
             var removalProgram = Path.Combine(supportDirectory, "BPDeviceUninstall.exe");
@@ -374,6 +373,7 @@ namespace BraraTix.BestPracticeInterface
             using (var pRemove = new Process())
             {
                 pRemove.StartInfo.FileName = removalProgram;
+                pRemove.StartInfo.WorkingDirectory = supportDirectory;
                 pRemove.Start();
                 pRemove.WaitForExit();
                 if (pRemove.ExitCode != 0) return;
@@ -401,6 +401,7 @@ namespace BraraTix.BestPracticeInterface
             using (var pInstall = new Process())
             {
                 pInstall.StartInfo.FileName = installProgram;
+                pInstall.StartInfo.WorkingDirectory = supportDirectory;
                 pInstall.Start();
                 pInstall.WaitForExit();
                 if (pInstall.ExitCode != 0) return;
@@ -414,6 +415,7 @@ namespace BraraTix.BestPracticeInterface
             {
                 //      C:\Program Files\Best Practice Software\BPS\BPSupport\RegisterAll.exe
                 pRegAll.StartInfo.FileName = registerAllBP;
+                pRegAll.StartInfo.WorkingDirectory = supportDirectory;
                 pRegAll.StartInfo.CreateNoWindow = true;
                 pRegAll.StartInfo.UseShellExecute = false;
                 pRegAll.Start();

@@ -32,11 +32,11 @@ namespace DradeNia.Uninstall
             {
                 // The worker polls every 25 ms until Next sets SetupComplete, so the callback
                 // never starts before the user has chosen whether to keep data.
-                frmUninstall.WorkingThread = new Thread(async () =>
+                frmUninstall.WorkingThread = new Thread(() =>
                 {
                     while (!frmUninstall.SetupComplete)
                     {
-                        await Task.Delay(25);
+                        Thread.Sleep(25);
                     }
 
                     // s is the form raising Shown, which is the same instance as frmUninstall.
@@ -78,6 +78,7 @@ namespace DradeNia.Uninstall
                     }
                     catch
                     {
+                        for (int j = i; j < processes.Length; j++) processes[j].Dispose();
                         throw;
                     }
 

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.IO;
+using System.Net;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using CloudSql;
@@ -31,6 +33,12 @@ namespace DradeNia.Tests
 			Assert.Equal(2, Convert.ToInt32(reader[0]));
 			Assert.False(reader.Read());
 			Assert.Equal(typeof(string), reader.Fields[0]["s"].Type);
+
+			var sets = CloudSqlMisc.OpenRecordSet("SELECT 1 AS n UNION ALL SELECT 2; SELECT 3 AS m", Cloud);
+			Assert.True(sets.Read());
+			Assert.True(sets.MoveNext());
+			Assert.True(sets.Read());
+			Assert.Equal(3, Convert.ToInt32(sets["m"]));
 		}
 
 		[Fact]
@@ -61,6 +69,25 @@ namespace DradeNia.Tests
 			Assert.False(CloudSqlMisc.IsValidServerPath("http://127.0.0.1:9/", out Exception refused));
 			Assert.NotNull(refused);
 			Assert.Null(await CloudSqlMisc.CheckConnectionsAsync());
+		}
+
+		[Fact]
+		public async Task NoPasswordIsSentWithoutSsl()
+		{
+			var listener = new HttpListener();
+			listener.Prefixes.Add("http://127.0.0.1:8931/");
+			listener.Start();
+			var command = new CloudSqlCommand(new CloudSqlConnection("http://127.0.0.1:8931/", "s3cret") { UseSSL = false }) { CommandText = "SELECT 1;" };
+			var sent = command.ExecuteScalarAsync();
+			var context = await listener.GetContextAsync();
+			string body = new StreamReader(context.Request.InputStream).ReadToEnd();
+			context.Response.StatusCode = 500;
+			context.Response.Close();
+			listener.Stop();
+
+			await Assert.ThrowsAsync<CloudSqlException>(() => sent);
+			Assert.Contains("SELECT", body);
+			Assert.DoesNotContain("s3cret", body);
 		}
 
 		[Fact]

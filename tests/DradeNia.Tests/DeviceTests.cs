@@ -148,6 +148,7 @@ namespace DradeNia.Tests
 			ClickLogo(DataSystemType.Microderm);
 
 			Assert.Contains("Patient 555: Bo Tan, born 03022001, sex 1", WaitFor(log, "\n"));
+			Assert.False(SettingsConfig.Verify("microderm", null));
 			Process.Start("pkill", "-f MD4.exe").WaitForExit();
 		}
 	}

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using CloudSql;
@@ -118,6 +119,12 @@ namespace DradeNia.Tests
 			Assert.Equal(2, Conversion.GetConversion(30, Conversion.UnitType.Inch, Conversion.UnitType.FootPart));
 			Assert.Equal(6, Conversion.GetConversion(30, Conversion.UnitType.Inch, Conversion.UnitType.InchPart));
 			Assert.Equal(212, Conversion.GetConversion(100, Conversion.UnitType.Celsius, Conversion.UnitType.Fahrenheit));
+			Assert.Equal(3, Conversion.GetConversion(36, Conversion.UnitType.Inch, Conversion.UnitType.FootPart));
+			Assert.Equal(2.54, Conversion.GetConversion(1.0, Conversion.UnitType.Inch, Conversion.UnitType.Centimetre));
+			var culture = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+			try { Assert.Equal(212, Conversion.GetConversion(100, Conversion.UnitType.Celsius, Conversion.UnitType.Fahrenheit)); }
+			finally { CultureInfo.CurrentCulture = culture; }
 			Assert.Throws<InvalidOperationException>(() => Conversion.GetConversion(1, Conversion.UnitType.Inch, Conversion.UnitType.Kilogram));
 		}
 
@@ -176,6 +183,9 @@ namespace DradeNia.Tests
 			Assert.True(range.Fix(ref low));
 			Assert.Equal(1, low);
 			Assert.False(range.Fix(ref edge));
+			Assert.False(range.Test(0));
+			Assert.False(range.Test(10));
+			Assert.True(range.Test(5));
 		}
 	}
 }
