@@ -22,7 +22,8 @@ namespace MiraRen
 				Font = new Font(new FontFamily("Wingdings"), (_SideLength / 1.5f) / WinMisc.GetDPI());
 				FlatAppearance.BorderSize = _SideLength / 12;
 			}
-		} private bool _Checked;
+		}
+		private bool _Checked;
 		public bool Checked
 		{
 			get => _Checked;

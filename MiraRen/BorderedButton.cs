@@ -4,7 +4,7 @@ using System.Drawing.Imaging;
 
 namespace MiraRen
 {
-	public class BorderedButton : NorreLix
+	public class BorderedButton : HoldDownButton
 	{
 		public Color BorderColor;
 		public Color DisabledBorderColor;

@@ -131,7 +131,7 @@ namespace MiraRen
 				int borderWidth = ParentListBox.BorderWidth;
 				int borderRadius = ParentListBox.BorderRadius;
 				Graphics g = e.Graphics;
-				using Brush backBrush = new SolidBrush(BackColor), selectedItemBrush = new SolidBrush(SelectedItemColour), tempBrush = new SolidBrush(ParentListBox.BorderColor), textBrush = new SolidBrush(ForeColor);
+				using Brush backBrush = new SolidBrush(BackColor), selectedItemBrush = new SolidBrush(SelectedItemColour), borderBrush = new SolidBrush(ParentListBox.BorderColor), textBrush = new SolidBrush(ForeColor);
 				using Brush whiteInnerBrush = new SolidBrush(Color.FromArgb(200, 255, 255));
 				int doubleInsetBorderWidth = (borderRadius + borderWidth);
 				Border.DrawBorder(ParentListBox.BorderColor, BackColor, new PaintEventArgs(e.Graphics, ClientRectangle), borderWidth, borderRadius);
@@ -139,7 +139,7 @@ namespace MiraRen
 				g.FillPath(whiteInnerBrush, Misc.CreateRoundedRectangle(ClientRectangle.X + borderWidth, ClientRectangle.Y + borderWidth, ClientRectangle.Width - 2 * borderWidth, height - borderWidth * 3 / 2, borderRadius));
 				g.FillRectangle(whiteInnerBrush, ClientRectangle.Left + borderWidth, height - borderWidth / 2 - doubleInsetBorderWidth, ClientRectangle.Width - 2 * borderWidth, doubleInsetBorderWidth);
 
-				g.FillRectangle(tempBrush, ClientRectangle.Left, ClientRectangle.Top + height - borderWidth / 2, ClientRectangle.Width, borderWidth);
+				g.FillRectangle(borderBrush, ClientRectangle.Left, ClientRectangle.Top + height - borderWidth / 2, ClientRectangle.Width, borderWidth);
 				// Middle rows get a plain rectangle, and the first row leaves out the half border
 				// above it. The last row is rounded at the bottom, with a square strip covering
 				// its rounded top corners.

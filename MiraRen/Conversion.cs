@@ -24,7 +24,7 @@ namespace MiraRen {
 		public enum UnitType { Millimetre, Centimetre, Metre, Inch, Feet, Gram, Kilogram, Pound, Celsius, Fahrenheit, InchPart, FootPart, Ounce };
 
 		public static readonly Regex rgxOperator = new Regex(@"[\-+*/_%]");
-		public static readonly Regex rgxOperatee = new Regex(@"\d+(\.\d+)?");
+		public static readonly Regex rgxOperand = new Regex(@"\d+(\.\d+)?");
 
 		private static Dictionary<UnitType, Dictionary<UnitType, string>> requiredConstants = null;
 		private static Dictionary<UnitType, UnitType> BaseConstants = null;
@@ -145,7 +145,7 @@ namespace MiraRen {
 		/// </summary>
 		private static decimal performConversion(decimal value, string constant) {
 			Match op = Conversion.rgxOperator.Match(constant);
-			Match num = Conversion.rgxOperatee.Match(constant);
+			Match num = Conversion.rgxOperand.Match(constant);
 
 			for (; op.Success; op = op.NextMatch()) {
 				string expr = op.Value;

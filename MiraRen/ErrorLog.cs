@@ -36,8 +36,7 @@ namespace MiraRen {
 			}
 
 			using (Process proc = Process.GetCurrentProcess()) {
-				string otherInfo =
-					String.Format(
+				return String.Format(
 						"Environment Information\n" +
 						"-----------------------\n" +
 						"UTC Time:     {0}\n" +
@@ -66,8 +65,6 @@ namespace MiraRen {
 						machine,
 						others
 						);
-
-				return otherInfo;
 			}
 		}
 	}

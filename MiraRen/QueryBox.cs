@@ -51,14 +51,13 @@ namespace MiraRen
 
 			if (instructions != null && instructions.Length > 0)
 			{
-				// Wraps at the client width less 30, which is MARGIN on both sides, and grows
-				// downward.
+				// Wraps at the client width less MARGIN on both sides, and grows downward.
 				lblInstructions = new Label()
 				{
 					AutoSize = true,
 					Text = instructions,
 					Font = this.Font,
-					MaximumSize = new Size(ClientSize.Width - 30, 0),
+					MaximumSize = new Size(ClientSize.Width - MARGIN * 2, 0),
 					Left = QueryBox.MARGIN,
 					Top = QueryBox.MARGIN
 				};
@@ -68,7 +67,7 @@ namespace MiraRen
 			txtResponse = new TextBox()
 			{
 				Font = this.Font,
-				Width = ClientSize.Width - 30,
+				Width = ClientSize.Width - MARGIN * 2,
 				Left = QueryBox.MARGIN,
 				UseSystemPasswordChar = isPassword
 			};
@@ -96,7 +95,7 @@ namespace MiraRen
 			};
 
 			// Cancel is aligned to the right edge, and OK sits PADDING to its left.
-			btnCancel.Left = ClientSize.Width - btnCancel.PreferredSize.Width - 15;
+			btnCancel.Left = ClientSize.Width - btnCancel.PreferredSize.Width - MARGIN;
 			this.Controls.Add(btnCancel);
 
 			btnOkay = new Button()

@@ -52,7 +52,7 @@ namespace MiraRen
 					AutoSize = true,
 					Text = instructions,
 					Font = this.Font,
-					MaximumSize = new Size(ClientSize.Width - 30, 0),
+					MaximumSize = new Size(ClientSize.Width - MARGIN * 2, 0),
 					Left = QueryListBox.MARGIN,
 					Top = QueryListBox.MARGIN
 				};
@@ -63,7 +63,7 @@ namespace MiraRen
 			{
 				DropDownStyle = ComboBoxStyle.DropDownList,
 				Font = this.Font,
-				Width = ClientSize.Width - 30,
+				Width = ClientSize.Width - MARGIN * 2,
 				Left = QueryListBox.MARGIN
 			};
 			// options must not be null. Items keep their list order, so the returned index maps
@@ -92,7 +92,7 @@ namespace MiraRen
 				Top = lstResponse.Bottom + QueryListBox.PADDING
 			};
 
-			btnCancel.Left = ClientSize.Width - btnCancel.PreferredSize.Width - 15;
+			btnCancel.Left = ClientSize.Width - btnCancel.PreferredSize.Width - MARGIN;
 			this.Controls.Add(btnCancel);
 
 			btnOkay = new Button()

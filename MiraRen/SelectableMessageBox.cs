@@ -21,7 +21,7 @@ namespace MiraRen
 			{
 				_Message = value;
 				// Frame size plus a 7 px margin on each side.
-				int widthPadding = Width - ClientRectangle.Width + 7 * 2;
+				int widthPadding = Width - ClientRectangle.Width + HORIZONTAL_MARGIN * 2;
 				// Frame size plus 10 px above and below the text, plus 42 px for the button row.
 				int heightPadding = Height - ClientRectangle.Height + VERTICAL_MARGIN * 2 + BUTTON_SECTION_HEIGHT;
 				// A height of 0 means no height limit, so long text wraps at screen width and

@@ -799,11 +799,11 @@ namespace MiraRen
             /// </summary>
             protected override void OnPaint(PaintEventArgs pevent)
             {
-                var e = pevent.Graphics;
-                var stringSize = e.MeasureString(Text, Font);
+                var graphics = pevent.Graphics;
+                var stringSize = graphics.MeasureString(Text, Font);
 
                 using SolidBrush backBrush = new SolidBrush(BackColor);
-                e.FillRectangle(backBrush, 0, 0, Width, Height);
+                graphics.FillRectangle(backBrush, 0, 0, Width, Height);
 
                 SolidBrush foreBrush;
                 if (Enabled)
@@ -814,7 +814,7 @@ namespace MiraRen
                 {
                     foreBrush = (SolidBrush)Brushes.Silver;
                 }
-                e.DrawString(Text, Font, foreBrush, (Width - stringSize.Width) / 2, (Height - stringSize.Height) / 2);
+                graphics.DrawString(Text, Font, foreBrush, (Width - stringSize.Width) / 2, (Height - stringSize.Height) / 2);
                 if (Enabled) foreBrush.Dispose();
             }
 

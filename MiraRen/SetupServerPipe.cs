@@ -44,11 +44,11 @@ public class SetupServerPipe : ISetup, IDisposable {
 	/// apart from True/False.
 	/// </summary>
 	public void UpdateStep(int stepIndex, string message, bool? wasSuccessful) {
-		var wasLocked = string.Empty;
+		var wasSuccessfulText = string.Empty;
 		if (wasSuccessful.HasValue) {
-			wasLocked = wasSuccessful.Value.ToString();
+			wasSuccessfulText = wasSuccessful.Value.ToString();
 		}
-		var toSend = Encoding.UTF8.GetBytes("UpdateStep:" + string.Join(";", stepIndex.ToString(), message, wasLocked));
+		var toSend = Encoding.UTF8.GetBytes("UpdateStep:" + string.Join(";", stepIndex.ToString(), message, wasSuccessfulText));
 		BasePipe.Write(toSend, 0, toSend.Length);
 	}
 
@@ -76,12 +76,12 @@ public class SetupServerPipe : ISetup, IDisposable {
 
 		// Only IsEnabled and IsIncluded are taken from the reply. Everything else should stay the same.
 		var currentValues = new System.Collections.Generic.Queue<SetupInclusion>(inclusions);
-		var modifings = new System.Collections.Generic.Queue<SetupInclusion>(returnedInclusions);
+		var modifications = new System.Collections.Generic.Queue<SetupInclusion>(returnedInclusions);
 		// Pairing is by position: entry 2 of the reply updates entry 2 of the request. Children,
 		// text and depth must match, or the whole reply is rejected.
-		while (modifings.Count > 0) {
+		while (modifications.Count > 0) {
 			var current = currentValues.Dequeue();
-			var toModify = modifings.Dequeue();
+			var toModify = modifications.Dequeue();
 			if (current.Children.Count != toModify.Children.Count || //not same number of children
 				!object.Equals(current.Text, toModify.Text) || //not same text
 				current.Depth != toModify.Depth) { //not same depth
@@ -93,7 +93,7 @@ public class SetupServerPipe : ISetup, IDisposable {
 			current.IsIncluded = toModify.IsIncluded;
 			// Children are paired the same way, after the entries of this level.
 			foreach (var child in current.Children) currentValues.Enqueue(child);
-			foreach (var child in toModify.Children) modifings.Enqueue(child);
+			foreach (var child in toModify.Children) modifications.Enqueue(child);
 		}
 	}
 

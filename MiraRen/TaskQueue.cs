@@ -6,7 +6,7 @@ namespace MiraRen;
 public class TaskQueue<T> {
 
 	private readonly ConcurrentQueue<T> queTasks = new ConcurrentQueue<T>();
-	private Timer tmrTestLogs;
+	private Timer tmrTasks;
 
 	/// <summary>
 	/// Milliseconds between batches; it is read each time a timer is armed.
@@ -39,7 +39,7 @@ public class TaskQueue<T> {
 	private void InvokeAfterInterval(bool overwrite) {
 		// A plain add never reschedules an armed timer, so adds arriving in a burst share one
 		// batch.
-		if (!overwrite && (tmrTestLogs != null)) { return; }
+		if (!overwrite && (tmrTasks != null)) { return; }
 		if (PauseFlag) { return; }
 
 		// Wait(0) skips scheduling when PauseTimer or another scheduler holds the lock. The task
@@ -50,10 +50,10 @@ public class TaskQueue<T> {
 		if (PauseFlag) { TimerSemaphore.Release(); return; }
 		try {
 
-			if (tmrTestLogs != null) {
+			if (tmrTasks != null) {
 				if (overwrite) {
-					tmrTestLogs.Dispose();
-					tmrTestLogs = null;
+					tmrTasks.Dispose();
+					tmrTasks = null;
 				} else {
 					return;
 				}
@@ -68,7 +68,7 @@ public class TaskQueue<T> {
 				}
 				// A period of -1 makes the timer fire once; the next batch is re-armed from
 				// _Flush.
-				tmrTestLogs = new Timer(_Flush, null, count, -1);
+				tmrTasks = new Timer(_Flush, null, count, -1);
 			}
 		} finally {
 			TimerSemaphore.Release();
@@ -109,9 +109,9 @@ public class TaskQueue<T> {
 	public void PauseTimer(int millisecondsToWait) {
 		TimerSemaphore.Wait();
 		try {
-			if (tmrTestLogs != null) {
-				tmrTestLogs.Dispose();
-				tmrTestLogs = null;
+			if (tmrTasks != null) {
+				tmrTasks.Dispose();
+				tmrTasks = null;
 			}
 			PauseFlag = true;
 			// Blocks for up to millisecondsToWait so that a running batch can finish. Batches stay

@@ -3,13 +3,13 @@ using System.Windows.Forms;
 
 namespace MiraRen
 {
-	public class NorreLix : Button
+	public class HoldDownButton : Button
 	{
 		Timer tmrPerformMouseDown = new Timer();
 		public bool CanHoldDown;
 		private bool ignoreMouseUp;
 
-		public NorreLix(bool canHoldDown)
+		public HoldDownButton(bool canHoldDown)
 		{
 			CanHoldDown = canHoldDown;
 		}
@@ -44,7 +44,7 @@ namespace MiraRen
 		protected override void WndProc(ref Message m)
 		{
 			if (m.Msg == 0x245) { return; } //WM_POINTERUPDATE
-			if (m.Msg == 0x246)//WM_POINTERDOWN
+			if (m.Msg == (int)Win32.WindowsMessage.WM_POINTERDOWN)
 			{
 				// Marks a pointer press so the mouse messages that follow it are not handled a
 				// second time; the next WM_LBUTTONUP clears the flag.
@@ -53,7 +53,7 @@ namespace MiraRen
 				if (CanHoldDown) { StartTimer(); }
 				return;
 			}
-			if (m.Msg == 0x247)//WM_POINTERUP
+			if (m.Msg == (int)Win32.WindowsMessage.WM_POINTERUP)
 			{
 				// A handled pointer message is not turned into mouse messages, so no WM_LBUTTONUP
 				// follows to clear the flag.
@@ -63,14 +63,14 @@ namespace MiraRen
 				return;
 			}
 			// A double-click counts as a press, so fast taps each repeat.
-			if (m.Msg == 0x0201 || m.Msg == 0x0203)//WM_LBUTTONDOWN and WM_LBUTTONDBLCLK
+			if (m.Msg == (int)Win32.WindowsMessage.WM_LBUTTONDOWN || m.Msg == (int)Win32.WindowsMessage.WM_LBUTTONDBLCLK)
 			{
 				if (ignoreMouseUp) { return; }
 				base.OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, Width / 2, Height / 2, 0));
 				if (CanHoldDown) { StartTimer(); }
 				return;
 			}
-			if (m.Msg == 0x0202)//WM_LBUTTONUP
+			if (m.Msg == (int)Win32.WindowsMessage.WM_LBUTTONUP)
 			{
 				if (ignoreMouseUp) { ignoreMouseUp = false; return; }
 				if (CanHoldDown) { StopTimer(); }

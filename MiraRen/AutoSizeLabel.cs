@@ -3,9 +3,9 @@ using System.Drawing;
 
 namespace MiraRen
 {
-	public class TorreRel : Label
+	public class AutoSizeLabel : Label
 	{
-		public TorreRel(string text, ContentAlignment textAlignment = ContentAlignment.MiddleRight, Font font = null)
+		public AutoSizeLabel(string text, ContentAlignment textAlignment = ContentAlignment.MiddleRight, Font font = null)
 		{
 			TextAlign = textAlignment;
 			Text = text;
