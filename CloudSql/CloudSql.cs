@@ -110,8 +110,7 @@ namespace CloudSql
 
 			cmd.CommandText = sql;
 
-			CloudSqlDataReader reader;
-			reader = await cmd.ExecuteReaderAsync().ConfigureAwait(false);
+			CloudSqlDataReader reader = await cmd.ExecuteReaderAsync().ConfigureAwait(false);
 
 			if (doClose)
 				cmd.Connection.Close();
@@ -121,7 +120,7 @@ namespace CloudSql
 
 		public static Task<CloudSqlDataReader> OpenRecordSetAsync(string sql, string webConnection, params CloudSqlParameter[] parameters)
 		{
-			var cmd = new CloudSqlCommand(webConnection, (string)null);
+			var cmd = new CloudSqlCommand(webConnection, null);
 			return OpenRecordSetAsync(sql, cmd, true, parameters);
 		}
 
@@ -149,7 +148,7 @@ namespace CloudSql
 			CloudSqlCommand cmd = null;
 			try
 			{
-				cmd = new CloudSqlCommand(webConnection, (string)null);
+				cmd = new CloudSqlCommand(webConnection, null);
 				return await OpenNonQueryAsync(sql, cmd, parameters).ConfigureAwait(false);
 			}
 			finally
@@ -181,7 +180,7 @@ namespace CloudSql
 			CloudSqlCommand cmd = null;
 			try
 			{
-				cmd = new CloudSqlCommand(webConnection, (string)null);
+				cmd = new CloudSqlCommand(webConnection, null);
 				return await OpenScalarAsync(sql, cmd, parameters).ConfigureAwait(false);
 			}
 			finally
@@ -208,7 +207,7 @@ namespace CloudSql
 			{
 				using (var tokenSource = new CancellationTokenSource(timeout))
 				{
-					var result = await Client.GetAsync(CloudSqlMisc.CloudURL, tokenSource.Token).ConfigureAwait(false);
+					await Client.GetAsync(CloudSqlMisc.CloudURL, tokenSource.Token).ConfigureAwait(false);
 					return true;
 				}
 			}
@@ -227,8 +226,7 @@ namespace CloudSql
 		{
 			try
 			{
-				// ReSharper disable once UnusedVariable
-				var result = await Client.GetAsync(webAddress, token).ConfigureAwait(false);
+				await Client.GetAsync(webAddress, token).ConfigureAwait(false);
 			}
 			catch (Exception e)
 			{
@@ -318,8 +316,7 @@ namespace CloudSql
 				try
 				{
 					File.Open(oldFilePath, FileMode.CreateNew).Dispose();
-					newFilePath = oldFilePath;
-					return newFilePath;
+					return oldFilePath;
 				}
 				catch (IOException e)
 				{
@@ -448,8 +445,7 @@ namespace CloudSql
 
 			try
 			{
-				var readerTask = cmd.ExecuteReaderAsync().ConfigureAwait(false);
-				var reader = await readerTask;
+				var reader = await cmd.ExecuteReaderAsync().ConfigureAwait(false);
 				if (!reader.Read())
 					throw new CloudSqlException("RSAEncryptBytes: cloud communication failed");
 
@@ -525,17 +521,17 @@ namespace CloudSql
 			//Server (host is online), but cut off the connection
 			if (err.Contains("expected to be kept alive was closed by the server"))
 			{
-				return string.Format("Server closed off the connection");
+				return "Server closed off the connection";
 			}
 			//Remote server could not be found
 			if (err.Contains("The remote name could not be resolved"))
 			{
-				return string.Format("Could not connect to the server");
+				return "Could not connect to the server";
 			}
 			//SSL trust relationnship could not be authenticated
 			if (err.Contains("trust relationship for the SSL/TLS secure channel"))
 			{
-				return string.Format("The security certificate is invalid");
+				return "The security certificate is invalid";
 			}
 			if (err.Contains("Could not create SSL/TLS secure channel"))
 			{
@@ -881,14 +877,14 @@ namespace CloudSql
 			if (webAddress == null)
 				throw new ArgumentNullException(nameof(webAddress));
 
-			int lastDotLocation = webAddress.LastIndexOf('/');
-			if (lastDotLocation == -1)
+			int lastSlashLocation = webAddress.LastIndexOf('/');
+			if (lastSlashLocation == -1)
 			{
 				webAddress = webAddress + "/";
 			}
 			else
 			{
-				webAddress = webAddress.Substring(0, lastDotLocation + 1);
+				webAddress = webAddress.Substring(0, lastSlashLocation + 1);
 			}
 
 			WebAddress = webAddress + CloudSqlMisc.CloudPHP;
