@@ -36,8 +36,8 @@ namespace BraraTix.BestPracticeInterface
             if (targetItem == null) return false;
             if (targetItem.TryGetCurrentPattern(SelectionItemPatternIdentifiers.Pattern, out var patternObj))
             {
-                var selectionItemPatern = patternObj as SelectionItemPattern;
-                selectionItemPatern.Select();
+                var selectionItemPattern = patternObj as SelectionItemPattern;
+                selectionItemPattern.Select();
                 return true;
             }
             return false;

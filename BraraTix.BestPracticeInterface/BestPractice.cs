@@ -359,7 +359,7 @@ namespace BraraTix.BestPracticeInterface
             #region remove existing drivers
 
             var supportDirectory = BaseDirectory + "BPSupport";
-            var gagFolder = Environment.GetFolderPath(Environment.SpecialFolder.Windows) + @"\Microsoft.NET\assembly";
+            var gacFolder = Environment.GetFolderPath(Environment.SpecialFolder.Windows) + @"\Microsoft.NET\assembly";
 
             //      C:\Windows\Microsoft.NET\assembly\GAC_64
             //      C:\Windows\Microsoft.NET\assembly\GAC_MSIL
@@ -381,12 +381,12 @@ namespace BraraTix.BestPracticeInterface
             // get rid of all the BestPractice drivers
             var dirsToRemove = new[]
             {
-                    Path.Combine(gagFolder, @"GAC_MSIL","BPDevice"),
-                    Path.Combine(gagFolder, @"GAC_MSIL","BPDevice.Data"),
-                    Path.Combine(gagFolder, @"GAC_32","BPDevice"),
-                    Path.Combine(gagFolder, @"GAC_32","BPDevice.Data"),
-                    Path.Combine(gagFolder, @"GAC_64","BPDevice"),
-                    Path.Combine(gagFolder, @"GAC_64","BPDevice.Data")
+                    Path.Combine(gacFolder, @"GAC_MSIL","BPDevice"),
+                    Path.Combine(gacFolder, @"GAC_MSIL","BPDevice.Data"),
+                    Path.Combine(gacFolder, @"GAC_32","BPDevice"),
+                    Path.Combine(gacFolder, @"GAC_32","BPDevice.Data"),
+                    Path.Combine(gacFolder, @"GAC_64","BPDevice"),
+                    Path.Combine(gacFolder, @"GAC_64","BPDevice.Data")
             };
 
             foreach (var directory in dirsToRemove.Where((directory) => Directory.Exists(directory)))

@@ -248,7 +248,6 @@ namespace DradeNia.Logic
                 CommandText = "CALL `RegisterBPDevice` (@pDeviceHash, @pSiteLicenceHash, @pSuccess)"
             };
 
-            UTF8Encoding encoder = new UTF8Encoding();
             using SHA512 hash = new SHA512CryptoServiceProvider();
 
             // device id = sha512 hash of computer_UID from hw.dat
@@ -363,7 +362,6 @@ namespace DradeNia.Logic
                 CommandText = "CALL `RegisterBPDevice` (@pDeviceHash, @pSiteLicenceHash, @pSuccess)"
             };
 
-            UTF8Encoding encoder = new UTF8Encoding();
             using SHA512 hash = new SHA512CryptoServiceProvider();
 
             // device id = sha512 hash of computer_UID from hw.dat
@@ -445,7 +443,6 @@ namespace DradeNia.Logic
                 CommandText = "CALL `RegisterBPDevice` (@pDeviceHash, @pSiteLicenceHash, @pSuccess)"
             };
 
-            UTF8Encoding encoder = new UTF8Encoding();
             using SHA512 hash = new SHA512CryptoServiceProvider();
 
             // device id = sha512 hash of computer_UID from hw.dat
@@ -607,7 +604,6 @@ namespace DradeNia.Logic
             });
 
 
-            UTF8Encoding encoder = new UTF8Encoding();
             using SHA512 hash = new SHA512CryptoServiceProvider();
 
             // device id = sha512 hash of computer_UID from hw.dat
@@ -708,7 +704,6 @@ namespace DradeNia.Logic
             });
 
 
-            UTF8Encoding encoder = new UTF8Encoding();
             using SHA512 hash = new SHA512CryptoServiceProvider();
 
             // device id = sha512 hash of computer_UID from hw.dat

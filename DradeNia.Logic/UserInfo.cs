@@ -20,10 +20,10 @@ namespace DradeNia.Logic
         {
             // The user hash and encrypted name are sent only for PreferredX and PreferredY. For
             // every other setting both stay unset, so the row is keyed by device alone.
-            bool userHash = true;
+            bool isDeviceSetting = true;
             if(setting == SettingsConfig.SettingsEnum.PreferredX || setting == SettingsConfig.SettingsEnum.PreferredY)
             {
-                userHash = false;
+                isDeviceSetting = false;
             }
 
             CloudSqlConnection cnn = new CloudSqlConnection("https://online.service.example/");
@@ -33,7 +33,7 @@ namespace DradeNia.Logic
                     "CALL `UpdateEncryptedBPSetting`(@pDeviceHash, @pUserHash, @pUser, @pSetting, @pValue, @pHash, @pDateTime, @pDateTimeOffset, @pSuccess)" };
             // The same UTF-8 encoding is used for hashing and encrypting, so one user name always
             // maps to the same 64-byte SHA-512 hash.
-            System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
+            UTF8Encoding encoding = new UTF8Encoding();
             using SHA512 hasher = new SHA512CryptoServiceProvider();
 
             // The device is identified only by the SHA-512 of its computer id; the raw id is never
@@ -43,9 +43,9 @@ namespace DradeNia.Logic
             });
             cmd.Parameters.Add(new CloudSqlParameter("@pUserHash", CloudSqlDbType.Binary, 64));
             cmd.Parameters.Add(new CloudSqlParameter("@pUser", CloudSqlDbType.VarBinary, 48*6));
-            // userHash is false only for the two per-user settings, and only then are @pUserHash
-            // and @pUser given values.
-            if (!userHash)
+            // isDeviceSetting is false only for the two per-user settings, and only then are
+            // @pUserHash and @pUser given values.
+            if (!isDeviceSetting)
             {
                 cmd.Parameters[1].Value = hasher.ComputeHash(encoding.GetBytes(InstallationSite.GetUserName()));
                 cmd.Parameters[2].Value = AESWriter.Encode(encoding.GetBytes(InstallationSite.GetUserName()), false, Misc.hex2bin(SettingsConfig.Settings[SettingsConfig.SettingsEnum.SiteLicence].ToString()));
@@ -94,10 +94,10 @@ namespace DradeNia.Logic
 
         public static async Task<int> UpdateBPSettingAsync(SettingsConfig.SettingsEnum setting, string value)
         {
-            bool userHash = true;
+            bool isDeviceSetting = true;
             if (setting == SettingsConfig.SettingsEnum.PreferredX || setting == SettingsConfig.SettingsEnum.PreferredY)
             {
-                userHash = false;
+                isDeviceSetting = false;
             }
 
             CloudSqlConnection cnn = new CloudSqlConnection("https://online.service.example/");
@@ -107,7 +107,7 @@ namespace DradeNia.Logic
                 CommandText =
                     "CALL `UpdateBPSetting`(@pDeviceHash, @pUserHash, @pUser, @pSetting, @pValue, @pDateTime, @pDateTimeOffset, @pSuccess)"
             };
-            System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
+            UTF8Encoding encoding = new UTF8Encoding();
             using SHA512 hasher = new SHA512CryptoServiceProvider();
 
             cmd.Parameters.Add(new CloudSqlParameter("@pDeviceHash", CloudSqlDbType.Binary, 64)
@@ -116,7 +116,7 @@ namespace DradeNia.Logic
             });
             cmd.Parameters.Add(new CloudSqlParameter("@pUserHash", CloudSqlDbType.Binary, 64));
             cmd.Parameters.Add(new CloudSqlParameter("@pUser", CloudSqlDbType.VarBinary, 48 * 6));
-            if (!userHash)
+            if (!isDeviceSetting)
             {
                 cmd.Parameters[1].Value = hasher.ComputeHash(encoding.GetBytes(InstallationSite.GetUserName()));
                 cmd.Parameters[2].Value = AESWriter.Encode(encoding.GetBytes(InstallationSite.GetUserName()), false, Misc.hex2bin(SettingsConfig.Settings[SettingsConfig.SettingsEnum.SiteLicence].ToString()));
@@ -168,7 +168,7 @@ namespace DradeNia.Logic
                 CommandText =
                     "CALL `AddDradeNiaClick`(@pDeviceHash, @pUserHash, @pUser, @pDateTime, @pDateTimeOffset, @pSuccess)"
             };
-            System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
+            UTF8Encoding encoding = new UTF8Encoding();
             using SHA512 hasher = new SHA512CryptoServiceProvider();
 
             cmd.Parameters.Add(new CloudSqlParameter("@pDeviceHash", CloudSqlDbType.Binary, 64)

@@ -153,8 +153,8 @@ namespace DradeNia.Setup
 
                 foreach (RegistryView registryView in new RegistryView[] { RegistryView.Registry32, RegistryView.Registry64 })
                 {
-                    using var rkCU = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView);
-                    using var rk = rkCU.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
+                    using var rkLM = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView);
+                    using var rk = rkLM.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
                     if (rk.GetValue("BPMicroDerm") != null)
                     {
                         try

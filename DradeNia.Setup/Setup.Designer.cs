@@ -6,8 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using static DradeNia.Logic.Helpers;
-using Ofd = System.Windows.Forms.OpenFileDialog;
-using Sfd = System.Windows.Forms.SaveFileDialog;
 
 namespace DradeNia.Setup
 {

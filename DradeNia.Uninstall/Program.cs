@@ -30,7 +30,7 @@ namespace DradeNia.Uninstall
 
         }
 
-        private static void RunInstall(Uninstall frmUninstall)
+        private static void RunUninstall(Uninstall frmUninstall)
         {
             try
             {
@@ -180,7 +180,7 @@ namespace DradeNia.Uninstall
         public static string logFile = Path.Combine(Path.GetTempPath(), $"DradeNia_uninstall_log.txt");
 
         /// <summary>
-        /// This is set from the checkbox on the first page before RunInstall reads it. The default
+        /// This is set from the checkbox on the first page before RunUninstall reads it. The default
         /// keeps user data.
         /// </summary>
         public static bool keepData = true;
@@ -190,9 +190,9 @@ namespace DradeNia.Uninstall
         {
             try
             {
-                // RunInstall runs on the form's worker thread once the user clicks Next, not on
+                // RunUninstall runs on the form's worker thread once the user clicks Next, not on
                 // this UI thread.
-                Uninstall.SetupSplash("Best Practice - DradeNia Integration Uninstaller", logFile, Properties.Resources.Logo, RunInstall, null, Properties.Resources.Icon, true);
+                Uninstall.SetupSplash("Best Practice - DradeNia Integration Uninstaller", logFile, Properties.Resources.Logo, RunUninstall, null, Properties.Resources.Icon, true);
             }
             catch (Exception ex)
             {

@@ -24,7 +24,7 @@ namespace DradeNia.Uninstall
         /// </summary>
         static bool? _IsDradeNiaInstalled;
 
-        public static new void SetupSplash(string text, string logFile, Image setupImage, Action<Uninstall> callback, Action<bool> closed = null, Icon formIcon = null, bool useMultiThreaded = true)
+        public static void SetupSplash(string text, string logFile, Image setupImage, Action<Uninstall> callback, Action<bool> closed = null, Icon formIcon = null, bool useMultiThreaded = true)
         {
             Uninstall frmUninstall = new Uninstall(text, logFile, setupImage, formIcon) { OnFormClosedDelegate = closed };
 
@@ -223,7 +223,7 @@ namespace DradeNia.Uninstall
         }
 
         /// <summary>
-        /// Stores the choice before SetupComplete releases the worker thread, because RunInstall
+        /// Stores the choice before SetupComplete releases the worker thread, because RunUninstall
         /// reads keepData to pick its step list.
         /// </summary>
         private void btnNext_Click(object s, EventArgs e)

@@ -209,19 +209,19 @@ namespace DradeNia
         {
             //Resizes the components to be able to fit the logo into it.
             LogoPictureBox.Image = logo;
-            int LOGO_WIDTH = LogoPictureBox.Image.Width;
-            int LOGO_HEIGHT = LogoPictureBox.Image.Height;
+            int logoWidth = LogoPictureBox.Image.Width;
+            int logoHeight = LogoPictureBox.Image.Height;
 
-            LogoPictureBox.Width = LOGO_WIDTH;
-            LogoPictureBox.Height = LOGO_HEIGHT;
-            Border.Width = LOGO_WIDTH;
-            Border.Height = LOGO_HEIGHT;
-            Width = LOGO_WIDTH;
-            Height = LOGO_HEIGHT;
+            LogoPictureBox.Width = logoWidth;
+            LogoPictureBox.Height = logoHeight;
+            Border.Width = logoWidth;
+            Border.Height = logoHeight;
+            Width = logoWidth;
+            Height = logoHeight;
 
             // Keeps the settings icon in the top-right corner with a 2 pixel margin; for a
             // 100-pixel-wide logo and 15-pixel icon, Left is 83.
-            SettingsPictureBox.Left = LOGO_WIDTH - Properties.Resources.SettingsIcon.Width - 2;
+            SettingsPictureBox.Left = logoWidth - Properties.Resources.SettingsIcon.Width - 2;
         }
 
         private void SetPreferredPosition(Point pos)

@@ -379,7 +379,7 @@ namespace DradeNia
 
 				// TopMost and SetForeground keep the prompt in front, because the sidebar itself
 				// is topmost.
-				if (Win32.MessageBox(Handle, WarningMessage, "Missing Measurements", Win32.MessageBoxType.YesNo | Win32.MessageBoxType.TopMost | Win32.MessageBoxType.SetForeground) != (int)MiraRen.Win32.MessageBoxResult.Yes)
+				if (Win32.MessageBox(Handle, WarningMessage, "Missing Measurements", Win32.MessageBoxType.YesNo | Win32.MessageBoxType.TopMost | Win32.MessageBoxType.SetForeground) != (int)Win32.MessageBoxResult.Yes)
 				{
 					Logging.SendNote(false, "BtnDradeNia_Click ended because the user chose not to continue without first entering a height or weight");
 					return;
@@ -498,13 +498,13 @@ namespace DradeNia
 				// Rebasing mousePosition after each move makes each step use only the new delta.
 				Point difference = new Point(Cursor.Position.X - mousePosition.X, Cursor.Position.Y - mousePosition.Y);
 				SetPreferredPosition((SettingsConfig.PreferredPosition.X + difference.X), (SettingsConfig.PreferredPosition.Y + difference.Y));
-				mousePosition = (Cursor.Position);
+				mousePosition = Cursor.Position;
 			}
 		}
 
 		private void BtnDradeNia_MouseDown(object sender, MouseEventArgs e)
 		{
-			mousePosition = (Cursor.Position);
+			mousePosition = Cursor.Position;
 			// The start point is captured so the release can tell a click from a drag.
 			initialPreferredPosition = SettingsConfig.PreferredPosition;
 			beingDragged = true;

@@ -105,7 +105,7 @@ namespace DradeNia.Tests
 
 			Uninstall.Program.keepData = keepData;
 			var form = Ui.Show(() => new Uninstall.Uninstall("Uninstall", null, null, null));
-			typeof(Uninstall.Program).GetMethod("RunInstall", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { form });
+			typeof(Uninstall.Program).GetMethod("RunUninstall", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { form });
 			return form;
 		}
 
