@@ -49,11 +49,11 @@ namespace DradeNia.Setup
 			// Settings are loaded before overwriting so keys this method does not set keep their
 			// saved values.
 			SettingsConfig.LoadSettings(true);
-			SettingsConfig.Settings[SettingsConfig.SettingsEnum.CUBE_OR_MICRODERM] = CubeOrMicroDerm;
-			// An empty email leaves the saved support email unchanged.
+			SettingsConfig.Settings[SettingsConfig.SettingsEnum.CubeOrMicroDerm] = CubeOrMicroDerm;
+			// An empty email leaves the saved site email unchanged.
 			if (!string.IsNullOrEmpty(txtEmail.Text))
 			{
-				SettingsConfig.Settings[SettingsConfig.SettingsEnum.SUPPORT_EMAIL] = txtEmail.Text;
+				SettingsConfig.Settings[SettingsConfig.SettingsEnum.SiteEmail] = txtEmail.Text;
 			}
 			SettingsConfig.SaveAppSettings();
 			

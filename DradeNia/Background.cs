@@ -28,7 +28,7 @@ namespace DradeNia
 			Text = "DradeNia";
 			Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
 
-			SettingsConfig.Settings.TryGetValue(SettingsConfig.SettingsEnum.SETTINGS_APP_DEVICE, out object _CurrentDevice);
+			SettingsConfig.Settings.TryGetValue(SettingsConfig.SettingsEnum.CubeOrMicroDerm, out object _CurrentDevice);
 			// Twice the primary screen size away and fully transparent, so this form stays
 			// off-screen and invisible.
 			Left = Screen.PrimaryScreen.Bounds.Width * 2;

@@ -16,7 +16,7 @@ namespace DradeNia
                 // The file is written inside the network connection scope so the share is
                 // reachable with the configured credentials; the connection ends when the block
                 // exits.
-                using (new NetworkAccess(SettingsConfig.FullPath, (string)SettingsConfig.Settings[SettingsConfig.SettingsEnum.FileServer],
+                using (new NetworkAccess(SettingsConfig.FullPath, (string)SettingsConfig.Settings[SettingsConfig.SettingsEnum.CubeUsername],
                          SettingsConfig.CubePassword))
                 {
                     // The exchange file is stamped as format version 2.10 before writing, so the
@@ -44,10 +44,10 @@ namespace DradeNia
             if (SettingsConfig.IsDiagnostic)
             {
                 Misc.Note("Created gdt file");
-                Misc.Note("path \"{0}\"", $"http://{SettingsConfig.Settings[SettingsConfig.SettingsEnum.CubeNetwork]}/patientext/{patient.ID}");
+                Misc.Note("path \"{0}\"", $"http://{SettingsConfig.Settings[SettingsConfig.SettingsEnum.CubeServer]}/patientext/{patient.ID}");
             }
 
-            var url = $"http://{SettingsConfig.Settings[SettingsConfig.SettingsEnum.CubeNetwork]}/patientext/{patient.ID}";
+            var url = $"http://{SettingsConfig.Settings[SettingsConfig.SettingsEnum.CubeServer]}/patientext/{patient.ID}";
             Process.Start(url);
             Logging.SendNote(false, "BtnDradeNia_Click ended normally");
         }
@@ -56,8 +56,8 @@ namespace DradeNia
         ///     Returns true if all settings that are necessary for Cube-BP communication has been set.
         /// </summary>
         public static bool VerifySettings() => SettingsConfig.Settings.TryGetValue(SettingsConfig.SettingsEnum.BestPracticeRecallFile, out object recallFile) && recallFile != null
-                                               && SettingsConfig.Settings.TryGetValue(SettingsConfig.SettingsEnum.CubeNetwork, out object network) && network != null
-                                               && SettingsConfig.Settings.TryGetValue(SettingsConfig.SettingsEnum.FileServer, out object fileServer) && fileServer != null
+                                               && SettingsConfig.Settings.TryGetValue(SettingsConfig.SettingsEnum.CubeServer, out object server) && server != null
+                                               && SettingsConfig.Settings.TryGetValue(SettingsConfig.SettingsEnum.CubeUsername, out object username) && username != null
                                                && SettingsConfig.Settings.TryGetValue(SettingsConfig.SettingsEnum.PatMappingTable, out object mappingTable) && mappingTable != null;
     }
 }

@@ -60,7 +60,7 @@ namespace DradeNia
             {
                 // With no data system passed and none configured, the constructor returns early,
                 // leaving DataSystem at its default and the timer not started.
-                if (!SettingsConfig.Settings.TryGetValue(SettingsConfig.SettingsEnum.DataCapturingSystem, out object dataSystemString))
+                if (!SettingsConfig.Settings.TryGetValue(SettingsConfig.SettingsEnum.CubeOrMicroDerm, out object dataSystemString))
                     return;
                 dataSystem = DataSystemExtension.FromString(dataSystemString.ToString());
             }

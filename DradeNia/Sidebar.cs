@@ -52,10 +52,10 @@ namespace DradeNia
 		{
 			if (SettingsConfig.IsRegistered == true)
 			{
-				SettingsConfig.Settings.TryGetValue(SettingsConfig.SettingsEnum.SETTINGS_APP_DEVICE, out object _CurrentDevice);
+				SettingsConfig.Settings.TryGetValue(SettingsConfig.SettingsEnum.CubeOrMicroDerm, out object _CurrentDevice);
 				try
 				{
-					await UserInfo.UpdateBPSettingAsync(SettingsConfig.SettingsEnum.SETTINGS_APP_DEVICE, _CurrentDevice.ToString());
+					await UserInfo.UpdateBPSettingAsync(SettingsConfig.SettingsEnum.CubeOrMicroDerm, _CurrentDevice.ToString());
 				}
 				catch (Exception ex)
 				{
@@ -83,7 +83,7 @@ namespace DradeNia
 			Text = "Sidebar";
 			TopMost = true;
 			Icon = System.Drawing.Icon.ExtractAssociatedIcon(Application.ExecutablePath);
-			SettingsConfig.Settings.TryGetValue(SettingsConfig.SettingsEnum.SETTINGS_APP_DEVICE, out CubeOrMicroDerm);
+			SettingsConfig.Settings.TryGetValue(SettingsConfig.SettingsEnum.CubeOrMicroDerm, out CubeOrMicroDerm);
 
 			btnDerm = new PictureBox() { BorderStyle = BorderStyle.FixedSingle };
 			btnDerm.MouseUp += BtnDradeNia_MouseUp;
@@ -100,26 +100,26 @@ namespace DradeNia
 				{
 					Left = SystemInformation.VirtualScreen.Width - 59;
 					SettingsConfig.PreferredPosition.X = Left;
-					SettingsConfig.Settings[SettingsConfig.SettingsEnum.SETTINGS_FORM_LEFT] = Left;
+					SettingsConfig.Settings[SettingsConfig.SettingsEnum.PreferredX] = Left;
 				}
 				else if (Left < 0)
 				{
 					Left = 0;
 					SettingsConfig.PreferredPosition.X = Left;
-					SettingsConfig.Settings[SettingsConfig.SettingsEnum.SETTINGS_FORM_LEFT] = Left;
+					SettingsConfig.Settings[SettingsConfig.SettingsEnum.PreferredX] = Left;
 				}
 
 				if (Top > SystemInformation.VirtualScreen.Height - 50)
 				{
 					Top = SystemInformation.VirtualScreen.Height - 50;
 					SettingsConfig.PreferredPosition.Y = Top;
-					SettingsConfig.Settings[SettingsConfig.SettingsEnum.SETTINGS_FORM_TOP] = Top;
+					SettingsConfig.Settings[SettingsConfig.SettingsEnum.PreferredY] = Top;
 				}
 				else if (Top < 0)
 				{
 					Top = 0;
 					SettingsConfig.PreferredPosition.Y = Top;
-					SettingsConfig.Settings[SettingsConfig.SettingsEnum.SETTINGS_FORM_TOP] = Top;
+					SettingsConfig.Settings[SettingsConfig.SettingsEnum.PreferredY] = Top;
 				}
 			};
 
@@ -235,11 +235,11 @@ namespace DradeNia
 			// licence.
 			if (SettingsConfig.SettingsChanged == true)
 			{
-				SettingsConfig.Settings.TryGetValue(SettingsConfig.SettingsEnum.SETTINGS_SITE_EMAIL, out object siteEmail);
-				SettingsConfig.Settings.TryGetValue(SettingsConfig.SettingsEnum.SETTINGS_SITE_LICENCE, out object siteLicence);
+				SettingsConfig.Settings.TryGetValue(SettingsConfig.SettingsEnum.SiteEmail, out object siteEmail);
+				SettingsConfig.Settings.TryGetValue(SettingsConfig.SettingsEnum.SiteLicence, out object siteLicence);
 				SettingsConfig.LoadSettings(false);
-				SettingsConfig.Settings.TryGetValue(SettingsConfig.SettingsEnum.SETTINGS_SITE_EMAIL, out object currentSiteEmail);
-				SettingsConfig.Settings.TryGetValue(SettingsConfig.SettingsEnum.SETTINGS_SITE_LICENCE, out object currentSiteLicence);
+				SettingsConfig.Settings.TryGetValue(SettingsConfig.SettingsEnum.SiteEmail, out object currentSiteEmail);
+				SettingsConfig.Settings.TryGetValue(SettingsConfig.SettingsEnum.SiteLicence, out object currentSiteLicence);
 
 				if (!string.Equals(siteEmail.ToString(), currentSiteEmail.ToString()) || !string.Equals(siteLicence.ToString(), currentSiteLicence.ToString()))
 				{

@@ -31,13 +31,13 @@ namespace DradeNia
 			btnSave = new Button();
 			SuspendLayout();
 
-			if (SettingsConfig.Settings[SettingsConfig.SettingsEnum.SETTINGS_SITE_LICENCE] != null)
+			if (SettingsConfig.Settings[SettingsConfig.SettingsEnum.SiteLicence] != null)
 			{
-				txtVerification.Text = (string)SettingsConfig.Settings[SettingsConfig.SettingsEnum.SETTINGS_SITE_LICENCE];
+				txtVerification.Text = (string)SettingsConfig.Settings[SettingsConfig.SettingsEnum.SiteLicence];
 			}
-			if (SettingsConfig.Settings[SettingsConfig.SettingsEnum.SETTINGS_SITE_EMAIL] != null)
+			if (SettingsConfig.Settings[SettingsConfig.SettingsEnum.SiteEmail] != null)
 			{
-				txtSiteEmail.Text = (string)SettingsConfig.Settings[SettingsConfig.SettingsEnum.SETTINGS_SITE_EMAIL];
+				txtSiteEmail.Text = (string)SettingsConfig.Settings[SettingsConfig.SettingsEnum.SiteEmail];
 			}
 
 			// txtSiteEmail

@@ -42,8 +42,8 @@ namespace DradeNia
 				return;
 			}
 
-			SettingsConfig.Settings[SettingsConfig.SettingsEnum.SETTINGS_SITE_LICENCE] = txtVerification.Text;
-			SettingsConfig.Settings[SettingsConfig.SettingsEnum.SETTINGS_SITE_EMAIL] = txtSiteEmail.Text;
+			SettingsConfig.Settings[SettingsConfig.SettingsEnum.SiteLicence] = txtVerification.Text;
+			SettingsConfig.Settings[SettingsConfig.SettingsEnum.SiteEmail] = txtSiteEmail.Text;
 
 			if (!SettingsConfig.SaveAppSettings())
 			{

@@ -55,12 +55,11 @@ namespace DradeNia.Tests
 
 			Assert.True(SettingsConfig.LoadSettings());
 
-			Assert.Equal("cube", SettingsConfig.Settings[SettingsConfig.SettingsEnum.DataCapturingSystem]);
-			Assert.Equal("cube", SettingsConfig.Settings[SettingsConfig.SettingsEnum.SETTINGS_APP_DEVICE]);
+			Assert.Equal("cube", SettingsConfig.Settings[SettingsConfig.SettingsEnum.CubeOrMicroDerm]);
 			Assert.Equal("cube.local", SettingsConfig.Settings[SettingsConfig.SettingsEnum.CubeServer]);
-			Assert.Equal("site@clinic.example", SettingsConfig.Settings[SettingsConfig.SettingsEnum.SETTINGS_SITE_EMAIL]);
-			Assert.Null(SettingsConfig.Settings[SettingsConfig.SettingsEnum.SETTINGS_SITE_LICENCE]);
-			Assert.Equal(SettingsConfig.DEFAULT_CUBE_USERNAME, SettingsConfig.Settings[SettingsConfig.SettingsEnum.FileServer]);
+			Assert.Equal("site@clinic.example", SettingsConfig.Settings[SettingsConfig.SettingsEnum.SiteEmail]);
+			Assert.Null(SettingsConfig.Settings[SettingsConfig.SettingsEnum.SiteLicence]);
+			Assert.Equal(SettingsConfig.DEFAULT_CUBE_USERNAME, SettingsConfig.Settings[SettingsConfig.SettingsEnum.CubeUsername]);
 			Assert.Equal("http://cube.local/patientext/7", SettingsConfig.GetURL("7"));
 		}
 
@@ -70,13 +69,13 @@ namespace DradeNia.Tests
 			Directory.CreateDirectory(SettingsConfig.DATA_DIRECTORY);
 			File.WriteAllText(SettingsConfig.APPLICATION_SETTINGS_PATH, "");
 			SettingsConfig.LoadSettings();
-			SettingsConfig.Settings[SettingsConfig.SettingsEnum.CUBE_OR_MICRODERM] = "microderm";
+			SettingsConfig.Settings[SettingsConfig.SettingsEnum.CubeOrMicroDerm] = "microderm";
 			SettingsConfig.Settings[SettingsConfig.SettingsEnum.PatMappingTable] = "map";
 
 			Assert.True(SettingsConfig.SaveAppSettings());
 			SettingsConfig.LoadSettings(false);
 
-			Assert.Equal("microderm", SettingsConfig.Settings[SettingsConfig.SettingsEnum.DataCapturingSystem]);
+			Assert.Equal("microderm", SettingsConfig.Settings[SettingsConfig.SettingsEnum.CubeOrMicroDerm]);
 			Assert.Equal("map", SettingsConfig.Settings[SettingsConfig.SettingsEnum.PatMappingTable]);
 		}
 	}
